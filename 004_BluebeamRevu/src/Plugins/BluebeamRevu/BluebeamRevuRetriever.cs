@@ -84,7 +84,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
 
         // Tries a .pdf pattern first, then any name followed by one or more extensions, e.g.
         // "a.b.pdf - Revo" gives "a.b".
-        return GetFullName("""[A-Z]?:?[\\/]?(.*)(\.pdf)""", windowTitle) ?? GetFullName("""(.*?\S)(\.\w+)+""", windowTitle);
+        return GetFullName("""(?:[A-Z]:)?[\\/]?(.*)(\.pdf)""", windowTitle) ?? GetFullName("""(.*?\S)(\.\w+)+""", windowTitle);
     }
 
     private void UpdateLastCacheVersion(int majorVersion)

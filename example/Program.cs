@@ -1,0 +1,47 @@
+using Example;
+using Finkit.ManicTime.Common.Win32.COM;
+using Inventor;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+// Plays the host's part on the command line: [options] <command> <arguments>.
+var options = new HostOptions();
+var positional = new List<string>();
+for (var i = 0; i < args.Length; i++)
+{
+    switch (args[i])
+    {
+        case "--data-dir": options.DataDir = Path.GetFullPath(args[++i]); break;
+        case "--plugin-dir": options.PluginDir = Path.GetFullPath(args[++i]); break;
+        case "--inventor":
+            MarshalEx.RegisterActiveObject("Inventor.Application", new InventorApplication { ActiveDocument = new InventorDocument(args[++i]) });
+            break;
+        default: positional.Add(args[i]); break;
+    }
+}
+
+if (positional.Count == 0)
+{
+    Console.Error.WriteLine("usage: Example [options] document <process> <major version|-> <title> <process id> <window handle>");
+    return 2;
+}
+
+using var host = new PluginHost(options);
+switch (positional[0])
+{
+    case "document" when positional.Count == 6:
+        var document = host.GetDocument(new ApplicationInfo
+        {
+            ProcessName = positional[1],
+            ProductMajorPart = int.TryParse(positional[2], out var major) ? major : null,
+            WindowTitle = positional[3],
+            ProcessId = int.Parse(positional[4]),
+            WindowHandle = nint.Parse(positional[5]),
+        });
+        Console.WriteLine(document == null
+            ? "no document"
+            : $"group: {document.DocumentGroupName}\nname: {document.DocumentName}\ntype: {document.DocumentType}");
+        return 0;
+    default:
+        Console.Error.WriteLine($"unknown command or wrong arguments: {string.Join(' ', positional)}");
+        return 2;
+}
