@@ -25,7 +25,9 @@ public class PluginHost : IDisposable
     public static readonly Assembly[] Parts =
     [
         typeof(Plugins.BluebeamRevu.BluebeamRevuPluginServiceConfigurator).Assembly,
+        typeof(Plugins.EdgeChromium.EdgeChromiumPluginServiceConfigurator).Assembly,
         typeof(Plugins.AutoDeskInventor.AutoDeskInventorPluginServiceConfigurator).Assembly,
+        typeof(ManicTime.Client.Plugins.WindowsMediaPlayer.WindowsMediaPlayerPluginServiceConfigurator).Assembly,
     ];
 
     public ServiceProvider Services { get; }

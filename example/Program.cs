@@ -15,6 +15,7 @@ for (var i = 0; i < args.Length; i++)
         case "--inventor":
             MarshalEx.RegisterActiveObject("Inventor.Application", new InventorApplication { ActiveDocument = new InventorDocument(args[++i]) });
             break;
+        case "--windows": UIAComWrapper.AutomationElement.RegisterWindows(File.ReadAllText(args[++i])); break;
         default: positional.Add(args[i]); break;
     }
 }

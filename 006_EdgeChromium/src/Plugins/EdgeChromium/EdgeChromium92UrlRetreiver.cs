@@ -1,6 +1,5 @@
 namespace Plugins.EdgeChromium;
 
-using ManicTime.Api;
 using ManicTime.Client.Plugins.EdgeChromium;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
@@ -105,7 +104,7 @@ public class EdgeChromium92UrlRetreiver : IDocumentRetreiver
             CanGetCurrentDocument(application.ProcessName, application.ProductMajorPart, application.WindowTitle))            
         {
 
-            if (automationDocumentRetreiver == null)
+            if (this.automationDocumentRetreiver == null)
                 this.automationDocumentRetreiver = Create(application.WindowHandle);
             IAutomationDocumentRetreiver automationDocumentRetreiver = this.automationDocumentRetreiver;
             if (automationDocumentRetreiver == null)
