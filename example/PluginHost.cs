@@ -1,4 +1,6 @@
 using System.Reflection;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -14,6 +16,7 @@ public class HostOptions
 {
     public string DataDir { get; set; } = Path.GetFullPath("host-data");
     public string PluginDir { get; set; }
+    public Dictionary<string, object> Settings { get; } = [];
 }
 
 /// <summary>
@@ -25,6 +28,7 @@ public class PluginHost : IDisposable
     public static readonly Assembly[] Parts =
     [
         typeof(Plugins.BluebeamRevu.BluebeamRevuPluginServiceConfigurator).Assembly,
+        typeof(Plugins.CustomTitle.CustomTitlePluginServiceConfigurator).Assembly,
         typeof(Plugins.EdgeChromium.EdgeChromiumPluginServiceConfigurator).Assembly,
         typeof(Plugins.AutoDeskInventor.AutoDeskInventorPluginServiceConfigurator).Assembly,
         typeof(ManicTime.Client.Plugins.WindowsMediaPlayer.WindowsMediaPlayerPluginServiceConfigurator).Assembly,
@@ -37,6 +41,8 @@ public class PluginHost : IDisposable
     {
         var services = new ServiceCollection();
         services.AddLogging(builder => builder.AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace));
+        options.Settings[AppSettingsExtensions.DataDirSetting] = options.DataDir;
+        services.AddSingleton(new GlobalAppSettings(options.Settings));
 
         var contexts = Parts.ToDictionary(part => part, part => CreateContext(part, options));
         foreach (var (part, context) in contexts)

@@ -15,6 +15,10 @@ for (var i = 0; i < args.Length; i++)
         case "--inventor":
             MarshalEx.RegisterActiveObject("Inventor.Application", new InventorApplication { ActiveDocument = new InventorDocument(args[++i]) });
             break;
+        case "--setting":
+            var setting = args[++i].Split('=', 2);
+            options.Settings[setting[0]] = setting[1];
+            break;
         case "--windows": UIAComWrapper.AutomationElement.RegisterWindows(File.ReadAllText(args[++i])); break;
         default: positional.Add(args[i]); break;
     }

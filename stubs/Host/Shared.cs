@@ -1,4 +1,5 @@
 // Stand-in for the host's shared helpers: logging, string and COM helpers.
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
@@ -63,6 +64,29 @@ namespace Finkit.ManicTime.Common.Win32.COM
                 return RunningObjects.TryGetValue(progId, out var instance)
                     ? instance
                     : throw new COMException($"Operation unavailable: {progId}", MK_E_UNAVAILABLE);
+            }
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class IOHelper
+    {
+        /// <summary>Runs an IO action, trying again a few times while the file is in use.</summary>
+        public static void PerformIOActionWithRetry(Action action, int attempts = 5)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    action();
+                    return;
+                }
+                catch (IOException) when (attempt < attempts)
+                {
+                    Thread.Sleep(100 * attempt);
+                }
             }
         }
     }
