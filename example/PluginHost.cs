@@ -1,4 +1,15 @@
 using System.Reflection;
+using System.Text.Json;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Logging;
@@ -14,7 +25,7 @@ namespace Example;
 /// <summary>Where the host keeps its data and the plug-ins' folders.</summary>
 public class HostOptions
 {
-    public string DataDir { get; set; } = Path.GetFullPath("host-data");
+    public string DataDir { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ExampleHost");
     public string PluginDir { get; set; }
     public Dictionary<string, object> Settings { get; } = [];
 }
@@ -27,6 +38,7 @@ public class PluginHost : IDisposable
 {
     public static readonly Assembly[] Parts =
     [
+        typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin).Assembly,
         typeof(Plugins.BluebeamRevu.BluebeamRevuPluginServiceConfigurator).Assembly,
         typeof(Plugins.CustomTitle.CustomTitlePluginServiceConfigurator).Assembly,
         typeof(Plugins.EdgeChromium.EdgeChromiumPluginServiceConfigurator).Assembly,
@@ -35,6 +47,8 @@ public class PluginHost : IDisposable
     ];
 
     public ServiceProvider Services { get; }
+    public HostRegistry Registry { get; } = new();
+    public GlobalAppSettings Settings { get; }
     public List<object> Plugins { get; } = [];
 
     public PluginHost(HostOptions options)
@@ -42,12 +56,19 @@ public class PluginHost : IDisposable
         var services = new ServiceCollection();
         services.AddLogging(builder => builder.AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace));
         options.Settings[AppSettingsExtensions.DataDirSetting] = options.DataDir;
-        services.AddSingleton(new GlobalAppSettings(options.Settings));
+        Settings = new GlobalAppSettings(options.Settings);
+        services.AddSingleton(Settings)
+            .AddSingleton(Registry)
+            .AddSingleton<ITimelineTypeRegistry>(Registry)
+            .AddSingleton<ISourceTypeRegistry>(Registry)
+            .AddSingleton<ITimelineFactory>(Registry)
+            .AddSingleton<ITimelineEntityFactory>(Registry)
+            .AddSingleton<ITranslator>(new KeyTranslator());
 
         var contexts = Parts.ToDictionary(part => part, part => CreateContext(part, options));
         foreach (var (part, context) in contexts)
         {
-            foreach (var type in part.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+            foreach (var type in LoadableTypes(part).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
             {
                 var configurator = (IServiceConfigurator)(type.GetConstructor([typeof(PluginContext)]) is { } withContext
                     ? withContext.Invoke([context])
@@ -59,10 +80,23 @@ public class PluginHost : IDisposable
         Services = services.BuildServiceProvider();
         foreach (var (part, context) in contexts)
         {
-            foreach (var type in part.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+            foreach (var type in LoadableTypes(part).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
             {
                 Plugins.Add(CreatePlugin(type, context));
             }
+        }
+    }
+
+    // WPF views can't be loaded here (there is no WPF on this machine); every other type can.
+    private static IEnumerable<Type> LoadableTypes(Assembly part)
+    {
+        try
+        {
+            return part.GetTypes();
+        }
+        catch (ReflectionTypeLoadException e)
+        {
+            return e.Types.Where(t => t != null);
         }
     }
 
@@ -116,6 +150,44 @@ public class PluginHost : IDisposable
 
         return null;
     }
+
+    /// <summary>
+    /// Restores a timeline as the host does: created through its type's factory, then given its
+    /// stored properties. The file holds {"type": "...", "key": "...", "properties": {...}}.
+    /// </summary>
+    public Timeline LoadTimeline(string path)
+    {
+        var file = JsonDocument.Parse(File.ReadAllText(path)).RootElement;
+        var typeName = file.GetProperty("type").GetString();
+        var timeline = Registry.Create(typeName, typeName);
+        if (file.TryGetProperty("key", out var key))
+            timeline.TimelineKey = key.GetString();
+        if (file.TryGetProperty("properties", out var properties))
+        {
+            foreach (var property in properties.EnumerateObject())
+                timeline.Properties[property.Name] = property.Value.Clone();
+        }
+
+        return timeline;
+    }
+
+    /// <summary>Loads one day of a timeline as the day view does, and waits for the loader's report.</summary>
+    public (DayViewLoadResult Result, Exception Error) LoadDay(Timeline timeline, DateTime day)
+    {
+        var from = day.Date.Add(Settings.GetSnapshot().GetDayStartShift());
+        var reported = new TaskCompletionSource<(DayViewLoadResult, Exception)>();
+        Registry.DayViewLoaders[timeline.TimelineType.Name].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null }, from, from.AddDays(1),
+            (results, error) =>
+            {
+                if (results.TryGetValue(timeline, out var result))
+                    reported.TrySetResult((result, error));
+            });
+        return reported.Task.WaitAsync(TimeSpan.FromMinutes(1)).Result;
+    }
+
+    /// <summary>The timeline's activities from one yyyyMMdd date to another, as the host's reports ask for them.</summary>
+    public IEnumerable<Activity> Fetch(Timeline timeline, int startDate, int endDate) =>
+        Registry.ActivityFetchers[timeline.TimelineType.Name].Enumerate(timeline, startDate, endDate, null, DefaultNodeBehavior.Include);
 
     public void Dispose()
     {

@@ -1,4 +1,6 @@
+using System.Globalization;
 using Example;
+using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Common.Win32.COM;
 using Inventor;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
@@ -27,6 +29,8 @@ for (var i = 0; i < args.Length; i++)
 if (positional.Count == 0)
 {
     Console.Error.WriteLine("usage: Example [options] document <process> <major version|-> <title> <process id> <window handle>");
+    Console.Error.WriteLine("       Example [options] day <timeline file> <yyyy-MM-dd>");
+    Console.Error.WriteLine("       Example [options] fetch <timeline file> <yyyy-MM-dd> <yyyy-MM-dd>");
     return 2;
 }
 
@@ -46,7 +50,36 @@ switch (positional[0])
             ? "no document"
             : $"group: {document.DocumentGroupName}\nname: {document.DocumentName}\ntype: {document.DocumentType}");
         return 0;
+    case "day" when positional.Count == 3:
+        var (result, error) = host.LoadDay(host.LoadTimeline(positional[1]), DateTime.Parse(positional[2], CultureInfo.InvariantCulture));
+        if (result == null)
+        {
+            Console.WriteLine($"no result{(error == null ? "" : ": " + error.Message)}");
+            return 1;
+        }
+
+        PrintActivities(result.Activities);
+        return 0;
+    case "fetch" when positional.Count == 4:
+        try
+        {
+            PrintActivities(host.Fetch(host.LoadTimeline(positional[1]), DateNumber(positional[2]), DateNumber(positional[3])));
+            return 0;
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine($"error: {e.Message}");
+            return 1;
+        }
     default:
         Console.Error.WriteLine($"unknown command or wrong arguments: {string.Join(' ', positional)}");
         return 2;
+}
+
+static int DateNumber(string date) => int.Parse(DateTime.Parse(date, CultureInfo.InvariantCulture).ToString("yyyyMMdd"));
+
+static void PrintActivities(IEnumerable<Activity> activities)
+{
+    foreach (var activity in activities)
+        Console.WriteLine($"{activity.StartTime:yyyy-MM-dd HH:mm} - {activity.EndTime:yyyy-MM-dd HH:mm}\t{activity.Group?.DisplayName}\t{activity.DisplayName}{(activity.IsActive ? "" : " (inactive)")}");
 }

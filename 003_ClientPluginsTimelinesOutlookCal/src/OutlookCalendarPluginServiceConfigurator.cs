@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Microsoft.Extensions.DependencyInjection;
 using ManicTime;
 
@@ -10,5 +11,6 @@ public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
         // Both are singletons, so every timeline shares one loader and one fetcher instance.
         services.AddSingleton<OutlookCalendarDayViewLoader>();
         services.AddSingleton<OutlookCalendarActivityFetcher>();
+        services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
     }
 }

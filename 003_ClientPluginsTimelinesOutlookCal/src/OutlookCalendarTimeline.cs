@@ -6,6 +6,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar;
 
 public class OutlookCalendarTimeline : Timeline
 {
+    /// <summary>In seconds.</summary>
+    public const int DefaultUpdateInterval = 300;
+
     public List<OutlookCalendar> OutlookCalendars
     {
         get
