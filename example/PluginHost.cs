@@ -38,6 +38,7 @@ public class PluginHost : IDisposable
 {
     public static readonly Assembly[] Parts =
     [
+        typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin).Assembly,
         typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin).Assembly,
         typeof(Plugins.BluebeamRevu.BluebeamRevuPluginServiceConfigurator).Assembly,
         typeof(Plugins.CustomTitle.CustomTitlePluginServiceConfigurator).Assembly,

@@ -11,19 +11,8 @@ public class OutlookCalendarTests : IDisposable
     private readonly TestHost test = new();
 
     [Fact]
-    public void PluginRegistersItsTimelineWithTheHost()
-    {
-        var registry = test.Host.Registry;
-        const string name = OutlookCalendarPlugin.TimelineTypeName;
-
-        Assert.Contains(registry.TimelineTypes, t => t.Name == name);
-        Assert.Contains(registry.SourceTypes, t => t.Name == OutlookCalendarPlugin.SourceTypeName);
-        var timeline = Assert.IsType<OutlookCalendarTimeline>(registry.Create(name, name));
-        Assert.IsType<SingleGroupActivity>(registry.Create<Activity>(timeline));
-        Assert.IsType<OutlookCalendarDayViewLoader>(registry.DayViewLoaders[name]);
-        Assert.IsType<OutlookCalendarActivityFetcher>(registry.ActivityFetchers[name]);
-        Assert.IsType<AddOutlookCalendarSourceTimelineViewModel>(registry.AddTimelineViewModelFactories[OutlookCalendarPlugin.SourceTypeName]());
-    }
+    public void PluginRegistersItsTimelineWithTheHost() =>
+        test.AssertCalendarRegistered<OutlookCalendarTimeline, OutlookCalendarDayViewLoader, OutlookCalendarActivityFetcher, AddOutlookCalendarSourceTimelineViewModel>(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.SourceTypeName);
 
     [Fact]
     public void WithoutOutlookTheLoaderReportsTheFailureAndTheFetcherLetsItThrough()

@@ -1,5 +1,7 @@
 using Example;
+using Finkit.ManicTime.Plugins.Activities;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Xunit;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -18,6 +20,19 @@ public sealed class TestHost : IDisposable
         {
             ProcessName = process, ProductMajorPart = major, WindowTitle = title, ProcessId = processId, WindowHandle = handle,
         });
+
+    /// <summary>Checks that a calendar plug-in registered its timeline type and everything that goes with it.</summary>
+    public void AssertCalendarRegistered<TTimeline, TLoader, TFetcher, TWizard>(string timelineTypeName, string sourceTypeName)
+        where TTimeline : Finkit.ManicTime.Plugins.Timelines.Timeline
+    {
+        var registry = Host.Registry;
+        Assert.Contains(registry.TimelineTypes, t => t.Name == timelineTypeName);
+        Assert.Contains(registry.SourceTypes, t => t.Name == sourceTypeName);
+        Assert.IsType<SingleGroupActivity>(registry.Create<Activity>(Assert.IsType<TTimeline>(registry.Create(timelineTypeName, sourceTypeName))));
+        Assert.IsType<TLoader>(registry.DayViewLoaders[timelineTypeName]);
+        Assert.IsType<TFetcher>(registry.ActivityFetchers[timelineTypeName]);
+        Assert.IsType<TWizard>(registry.AddTimelineViewModelFactories[sourceTypeName]());
+    }
 
     public void Dispose()
     {

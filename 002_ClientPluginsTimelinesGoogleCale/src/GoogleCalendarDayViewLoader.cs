@@ -36,7 +36,7 @@ public class GoogleCalendarDayViewLoader : IDayViewLoader
                     {
                         // The whole range is fetched in one call with no folders, and each group
                         // or activity is created for the timeline being loaded.
-                        onLoadComplete(new[] { t }.ToDictionary(x => x, x => new DayViewLoadResult(_googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)x).TimelineKey, onCreateGroup: () => _timelineEntityFactory.Create<Group>(t), onCreateActivity: () => _timelineEntityFactory.Create<Activity>(t), calendarsToShow: ((GoogleCalendarTimeline)x).CalendarsToShow, timeFrom: fromLocalTime, timeTo: toLocalTime), new Folder[0], null)), null);
+                        onLoadComplete(new[] { t }.ToDictionary(x => x, x => new DayViewLoadResult(_googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)x).TimelineKey, createGroup: () => _timelineEntityFactory.Create<Group>(t), createActivity: () => _timelineEntityFactory.Create<Activity>(t), calendarIds: ((GoogleCalendarTimeline)x).CalendarsToShow, from: fromLocalTime, to: toLocalTime), new Folder[0], null)), null);
                     }
                     catch (Exception ex2)
                     {

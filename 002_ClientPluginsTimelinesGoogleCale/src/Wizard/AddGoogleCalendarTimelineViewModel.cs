@@ -1,15 +1,15 @@
 using Google.Apis.Auth.OAuth2;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Views;
 using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common.Localization;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common.Localization;
 
 #pragma warning disable SA1600
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
@@ -288,9 +288,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 }
 
                 timeline = (GoogleCalendarTimeline)this._timelineFactory.Create(
-                    "GoogleCalendar",
-                    GoogleCalendarPlugin.TimelineDescriptor);
-                timeline.SourceTypeName = "GoogleCalendar";
+                    GoogleCalendarPlugin.TimelineTypeName,
+                    GoogleCalendarPlugin.SourceTypeName);
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 timeline.TimelineKey = this.timelineKey;
                 timeline.SourceAddress = string.Empty;
             }

@@ -1,0 +1,122 @@
+using CalendarServer;
+using ClientPlugins.Timelines.GoogleCalendar;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Xunit;
+
+namespace Tests;
+
+public class GoogleCalendarTests : IAsyncLifetime
+{
+    private static readonly DateTime Day = new(2026, 12, 14);
+    private readonly TestHost test = new();
+    private CalendarService server;
+
+    private static EventEntry Timed(string subject, double fromHours, double toHours) => new()
+    {
+        Id = subject, Subject = subject, Start = Day.AddHours(fromHours), End = Day.AddHours(toHours),
+    };
+
+    public async Task InitializeAsync()
+    {
+        server = await CalendarService.StartAsync(new CalendarData
+        {
+            AccessToken = "token-1",
+            Calendars =
+            [
+                new CalendarEntry
+                {
+                    Id = "work", Name = "Work", Color = "#4986e7",
+                    Events =
+                    [
+                        Timed("Standup", 9, 9.25), Timed("Night shift", -2, 2), Timed("Review", -14, -13),
+                        new EventEntry { Id = "holiday", Subject = "Holiday", IsAllDay = true, Start = Day, End = Day.AddDays(1) },
+                        new EventEntry { Id = "tomorrow", Subject = "Tomorrow", IsAllDay = true, Start = Day.AddDays(1), End = Day.AddDays(2) },
+                    ],
+                },
+                new CalendarEntry { Id = "home", Name = "Home", Color = "#ff0000", Events = [Timed("Dentist", 15, 16)] },
+            ],
+        });
+        Environment.SetEnvironmentVariable(GoogleCalendarService.BaseAddressSetting, server.Address + "/calendar/v3/");
+        foreach (var (key, token) in new[] { ("good", "token-1"), ("refused", "token-2") })
+        {
+            var tokens = Path.Combine(test.Dir, "Plugins", "GoogleCalendar", "Content", "Tokens");
+            Directory.CreateDirectory(tokens);
+            File.WriteAllText(Path.Combine(tokens, $"Google.Apis.Auth.OAuth2.Responses.TokenResponse-{key}"),
+                $$"""{"access_token": "{{token}}", "token_type": "Bearer", "expires_in": 3600, "IssuedUtc": "{{DateTime.UtcNow:O}}"}""");
+        }
+    }
+
+    private Timeline Timeline(string key, params string[] calendars)
+    {
+        var path = Path.Combine(test.Dir, key + ".json");
+        File.WriteAllText(path, $$$"""{"type": "{{{GoogleCalendarPlugin.TimelineTypeName}}}", "key": "{{{key}}}", "properties": {"CalendarsToShow": ["{{{string.Join("\", \"", calendars)}}}"]}}""");
+        return test.Host.LoadTimeline(path);
+    }
+
+    private static string Line(Activity a) => $"{a.StartTime:dd HH:mm}-{a.EndTime:dd HH:mm} {a.Group.DisplayName} {a.DisplayName}";
+
+    [Fact]
+    public void PluginRegistersItsTimelineWithTheHost() =>
+        test.AssertCalendarRegistered<GoogleCalendarTimeline, GoogleCalendarDayViewLoader, GoogleCalendarActivityFetcher, AddGoogleCalendarTimelineViewModel>(GoogleCalendarPlugin.TimelineTypeName, GoogleCalendarPlugin.SourceTypeName);
+
+    [Fact]
+    public void DayViewShowsTheChosenCalendarsEventsClipped()
+    {
+        var (result, error) = test.Host.LoadDay(Timeline("good", "work"), Day);
+
+        Assert.Null(error);
+        Assert.Equal(["14 00:00-14 02:00 Work Night shift", "14 00:00-15 00:00 Work Holiday", "14 09:00-14 09:15 Work Standup"],
+            result.Activities.Select(Line).Order());
+        var group = result.Activities[0].Group;
+        Assert.Equal(("work", unchecked((int)0xFF4986E7)), (group.SourceId, group.Color));
+    }
+
+    [Fact]
+    public void FetchGoesDayByDayNewestFirst()
+    {
+        var activities = test.Host.Fetch(Timeline("good", "work", "home"), 20261213, 20261214).Select(Line).ToArray();
+
+        Assert.Equal(["14 00:00-15 00:00 Work Holiday", "14 15:00-14 16:00 Home Dentist", "14 09:00-14 09:15 Work Standup", "14 00:00-14 02:00 Work Night shift",
+            "13 22:00-14 00:00 Work Night shift", "13 10:00-13 11:00 Work Review"], activities);
+    }
+
+    [Fact]
+    public void AllDayEventThatDoesNotCoverTheShiftedDayIsLeftOut()
+    {
+        test.Host.Settings.Set("DayStartShift", TimeSpan.FromHours(6));
+
+        var (result, _) = test.Host.LoadDay(Timeline("good", "work"), Day);
+
+        Assert.DoesNotContain(result.Activities, a => a.DisplayName == "Tomorrow");
+        Assert.Contains(result.Activities, a => a.DisplayName == "Standup");
+    }
+
+    [Fact]
+    public void FailingTimelineReportsItsErrorAndTheOtherStillLoads()
+    {
+        var (good, refused) = (Timeline("good", "work"), Timeline("refused", "work"));
+        var reports = new List<(Timeline, DayViewLoadResult, Exception)>();
+        var done = new CountdownEvent(2);
+
+        test.Host.Registry.DayViewLoaders[GoogleCalendarPlugin.TimelineTypeName].BeginLoad(new Dictionary<Timeline, object> { [refused] = null, [good] = null }, Day, Day.AddDays(1),
+            (results, error) =>
+            {
+                lock (reports) reports.AddRange(results.Select(r => (r.Key, r.Value, error)));
+                done.Signal();
+            });
+
+        Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Contains(reports, r => r.Item1 == refused && r.Item2 == null && r.Item3 != null);
+        Assert.Contains(reports, r => r.Item1 == good && r.Item2.Activities.Length == 3);
+    }
+
+    public async Task DisposeAsync()
+    {
+        Environment.SetEnvironmentVariable(GoogleCalendarService.BaseAddressSetting, null);
+        test.Dispose();
+        await server.DisposeAsync();
+    }
+}
