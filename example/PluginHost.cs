@@ -4,7 +4,9 @@ using Finkit.ManicTime.Client;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -38,6 +40,7 @@ public class PluginHost : IDisposable
 {
     public static readonly Assembly[] Parts =
     [
+        typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly,
         typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin).Assembly,
         typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin).Assembly,
         typeof(Plugins.BluebeamRevu.BluebeamRevuPluginServiceConfigurator).Assembly,
@@ -64,7 +67,9 @@ public class PluginHost : IDisposable
             .AddSingleton<ISourceTypeRegistry>(Registry)
             .AddSingleton<ITimelineFactory>(Registry)
             .AddSingleton<ITimelineEntityFactory>(Registry)
-            .AddSingleton<ITranslator>(new KeyTranslator());
+            .AddSingleton<ITranslator>(new KeyTranslator())
+            .AddSingleton<IPE>(new PasswordProtection())
+            .AddSingleton<TimelinesMessageClient>();
 
         var contexts = Parts.ToDictionary(part => part, part => CreateContext(part, options));
         foreach (var (part, context) in contexts)
@@ -166,7 +171,16 @@ public class PluginHost : IDisposable
         if (file.TryGetProperty("properties", out var properties))
         {
             foreach (var property in properties.EnumerateObject())
-                timeline.Properties[property.Name] = property.Value.Clone();
+            {
+                // Plain values are restored as such; lists and objects are read by the timeline as its own types.
+                timeline.Properties[property.Name] = property.Value.ValueKind switch
+                {
+                    JsonValueKind.String => property.Value.GetString(),
+                    JsonValueKind.True or JsonValueKind.False => property.Value.GetBoolean(),
+                    JsonValueKind.Number => property.Value.TryGetInt64(out var number) ? number : property.Value.GetDouble(),
+                    _ => property.Value.Clone(),
+                };
+            }
         }
 
         return timeline;
@@ -183,7 +197,7 @@ public class PluginHost : IDisposable
                 if (results.TryGetValue(timeline, out var result))
                     reported.TrySetResult((result, error));
             });
-        return reported.Task.WaitAsync(TimeSpan.FromMinutes(1)).Result;
+        return reported.Task.Wait(TimeSpan.FromSeconds(30)) ? reported.Task.Result : (null, new TimeoutException("The loader reported nothing."));
     }
 
     /// <summary>The timeline's activities from one yyyyMMdd date to another, as the host's reports ask for them.</summary>

@@ -36,19 +36,24 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
     {
         Func<Group> createGroup = () => timelineEntityFactory.Create<Group>(timeline);
         Func<Activity> createActivity = () => timelineEntityFactory.Create<Activity>(timeline);
+        // The importer uses the timeline's day start shift, as the day view does.
         DayStartShift dayStartShift = timeline.DayStartShift;
-        // The mapper places items using the local time zone and the timeline's day start shift, so
-        // both must match what the day view uses.
-        var calendarMapper = new Office365CalendarMapper(TimeZoneInfo.Local, dayStartShift, createGroup, createActivity);
+        var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+        // The shared credentials start from the token the timeline stored.
+        if (exchangeTimeline.AccessToken != null)
+            credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
 
         // startDate and endDate are yyyyMMdd integers split by arithmetic: year is value / 10000,
-        // month is value / 100 % 100, day is value % 100. The extra day makes the whole end date
-        // part of the range.
-        var items = office365CalenderService.GetCalendarItems(new DateTime(startDate / 10000, startDate / 100 % 100, startDate % 100, 0, 0, 0, DateTimeKind.Local),
-            new DateTime(endDate / 10000, endDate / 100 % 100, endDate % 100, 0, 0, 0, DateTimeKind.Local).AddDays(1));
-        
+        // month is value / 100 % 100, day is value % 100. Each day up to the whole end date is
+        // imported on its own, as the importer keeps an all-day event only on the day it starts.
+        var items = new List<Activity>();
+        for (var day = new DateTime(startDate / 10000, startDate / 100 % 100, startDate % 100, 0, 0, 0, DateTimeKind.Local);
+             day <= new DateTime(endDate / 10000, endDate / 100 % 100, endDate % 100, 0, 0, 0, DateTimeKind.Local);
+             day = day.AddDays(1))
+            items.AddRange(ExchangeCalendarImporter.GetEvents(exchangeTimeline, createGroup, createActivity, day, day.AddDays(1), office365CalenderService, pe.Decrypt, dayStartShift));
+
         // Activities come back ordered by end time.
-        var iCals = calendarMapper.Map(items.ToArray())
+        var iCals = items
             .OrderBy(a => a.EndTime);
         foreach (var activity in iCals)
         {

@@ -47,17 +47,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         Func<Activity> createActivity = () => timelineEntityFactory.Create<Activity>(timeline);
 
                         DayStartShift dayStartShift = timeline.DayStartShift;
-                        var calendarMapper =
-                            new Office365CalendarMapper(TimeZoneInfo.Local, dayStartShift, createGroup, createActivity);
+                        var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+                        // The shared credentials start from the token the timeline stored.
+                        if (exchangeTimeline.AccessToken != null)
+                            credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
 
-                        // Adding one day makes the whole last day of the range part of the
-                        // request.
-                        var activities = office365CalenderService
-                            .GetCalendarItems(fromLocalTime, toLocalTime.AddDays(1));
-
-                        var activitiesMapped = calendarMapper
-                            .Map(activities.ToArray())
-                            .ToArray();
+                        var activitiesMapped = ExchangeCalendarImporter.GetEvents(exchangeTimeline, createGroup, createActivity,
+                            fromLocalTime, toLocalTime, office365CalenderService, pe.Decrypt, dayStartShift);
                         
                         // Every timeline in the request gets the same mapped activities and an
                         // empty folder list.

@@ -1,5 +1,5 @@
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
-using Exchange365WS;
+using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi.Exchange365WS;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
@@ -54,10 +54,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             if (timeline.AccessToken != null)
             {
-                // Blocks on the async results because this method is synchronous; any failure
-                // surfaces as an aggregate exception here.
-                var calendarsWithItems = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync().Result;
-                var timezoneInfo = office365CalenderService.GetTimezoneSetting(timeline).Result;
+                // Blocks on the async results because this method is synchronous; a failure is
+                // thrown as itself, not wrapped, so callers can catch the calendar exceptions.
+                var calendarsWithItems = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync().GetAwaiter().GetResult();
+                var timezoneInfo = office365CalenderService.GetTimezoneSetting(timeline).GetAwaiter().GetResult();
                 return GetEvents(getNewActivity, getNewGroup, calendarsWithItems, from, to, dayStartShift, timezoneInfo, timeline.SelectedCalendars.IsNullOrEmpty());
             }
 
@@ -179,6 +179,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // Same all-day filter as the newer path, comparing against the item start in local
                 // clock time.
                 if (item.IsAllDayEvent && from.GetShiftedTime(dayStartShift) != item.Start.ToClockLocalTime())
+                {
+                    continue;
+                }
+
+                // The query window is wider than the range, so timed items wholly outside it are
+                // left out, as the newer path does.
+                if (!item.IsAllDayEvent && (item.Start.ToClockLocalTime() >= to || item.End.ToClockLocalTime() <= from))
                 {
                     continue;
                 }

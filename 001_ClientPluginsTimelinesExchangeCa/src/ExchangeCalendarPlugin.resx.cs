@@ -9,7 +9,6 @@ using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using System;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
-using Finkit.ManicTime.Client.ActivityTimelines;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {

@@ -24,10 +24,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
 		public async Task AuthenticateAsync(CancellationToken cancellationToken)
 		{
-			IPublicClientApplication application = PublicClientApplicationBuilder.Create("YOUR_CLIENT_ID").WithAuthority(AadAuthorityAudience.AzureAdAndPersonalMicrosoftAccount, true).WithRedirectUri("http://").Build();
+			IPublicClientApplication application = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId).WithAuthority(AadAuthorityAudience.AzureAdAndPersonalMicrosoftAccount, true).WithRedirectUri(AuthenticationConstants.ReplyUri).Build();
 			application.UserTokenCache.SetAfterAccess(this.OnTokenCacheCompleted);
 			AuthenticationResult authenticationResult = await application.AcquireTokenInteractive(AuthenticationConstants.GraphScopes).ExecuteAsync(cancellationToken);
-			this._globalCredentials.SetGlobalCredentials(authenticationResult, this._tokenCache, AuthenticationConstants.TimelineExchangeCalendarAuthority);
+			this._globalCredentials.SetGlobalCredentials(authenticationResult, this._tokenCache, authorityVersion);
 		}
 
 		public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate, CancellationToken cancellationToken)
@@ -43,7 +43,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			{
 				try
 				{
-					IPublicClientApplication application = PublicClientApplicationBuilder.Create(AuthenticationConstants.CientId).WithRedirectUri(AuthenticationConstants.RedirectUri).Build();
+					IPublicClientApplication application = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId).WithRedirectUri(AuthenticationConstants.ReplyUri).Build();
 					// The before-access hook must be set before GetAccountsAsync, or the account
 					// list is read from an empty cache.
 					application.UserTokenCache.SetBeforeAccess(this.OnTokenCacheBeforeAccess);
@@ -52,7 +52,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 					// With no cached account, FirstOrDefault gives null and MSAL asks for user
 					// interaction, which the catch turns into interactive sign-in.
 					AuthenticationResult authenticationResult = await application.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault()).ExecuteAsync();
-					this._globalCredentials.SetGlobalCredentials(authenticationResult, this._tokenCache, AuthenticationConstants.RefreshTokenAuthority);
+					this._globalCredentials.SetGlobalCredentials(authenticationResult, this._tokenCache, authorityVersion);
 					application = null;
 				}
 				catch (Exception ex)

@@ -89,7 +89,7 @@ public class Office365CalendarService
             }
             else
             {
-                await _authentication.RefreshTokenSilentlyAsync(ensureSaveCalled: false, cancellationToken).ConfigureAwait(false);
+                await _authentication.RefreshTokenSilentlyAsync(shouldAuthenticate: false, cancellationToken).ConfigureAwait(false);
             }
 
             // Without a timeline the renewed credentials stay only in memory.

@@ -88,7 +88,18 @@ namespace Finkit.ManicTime.Shared.Helpers
 
     public static class ThreadHelper
     {
-        public static void QueueUserWorkItem(Action work) => ThreadPool.QueueUserWorkItem(_ => work());
+        /// <summary>Runs the work on a worker thread; what it throws is logged.</summary>
+        public static void QueueUserWorkItem(Action work) => ThreadPool.QueueUserWorkItem(_ =>
+        {
+            try
+            {
+                work();
+            }
+            catch (Exception e)
+            {
+                Finkit.ManicTime.Shared.Logging.ApplicationLog.WriteError(e);
+            }
+        });
     }
 
     public static class EnumerableExtensions

@@ -8,11 +8,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 {
     public class ExchangeCalendarService
     {
+        /// <summary>Environment variable that points the legacy account at another Exchange Web Services address.</summary>
+        public const string AddressSetting = "EXCHANGE_WEB_SERVICES_ADDRESS";
+
         public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
         {
-            // Single fixed endpoint; the binding below sends credentials with Basic auth, so the
-            // service must still accept that scheme for this call to succeed.
-            Uri _url = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+            // One endpoint, Office 365's unless the setting names another; the binding below sends
+            // credentials with Basic auth, so the service must still accept that scheme for this
+            // call to succeed.
+            Uri _url = new Uri(Environment.GetEnvironmentVariable(AddressSetting) ?? "https://outlook.office365.com/EWS/Exchange.asmx");
             BasicHttpBinding _bind = new BasicHttpBinding();
             // Transport security means HTTPS carries the credentials; with Basic auth and no
             // transport security the binding would refuse to send them.

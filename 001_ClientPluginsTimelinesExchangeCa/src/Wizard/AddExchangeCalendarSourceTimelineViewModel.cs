@@ -6,15 +6,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
     using System.Threading;
     using System.Threading.Tasks;
     using System.Windows;
-    using ClientPlugins.Timelines.ExchangeCalendar.Properties;
-    using Oblatix.ManicTime.Client.Main.Views;
-    using Oblatix.ManicTime.Client.Views;
-    using Oblatix.ManicTime.Common;
-    using Oblatix.ManicTime.Common.Client.Integration;
-    using Oblatix.ManicTime.Common.Core;
-    using Oblatix.ManicTime.Common.Localization;
-    using Oblatix.ManicTime.Shared.Helpers;
-    using Oblatix.ManicTime.Shared.Logging;
+    using Finkit.ManicTime.Client.Main.Views;
+    using Finkit.ManicTime.Client.Views;
+    using Finkit.ManicTime.Common;
+    using Finkit.ManicTime.Common.Core;
+    using Finkit.ManicTime.Common.Localization;
+    using Finkit.ManicTime.Shared.Helpers;
+    using Finkit.ManicTime.Shared.Logging;
 
     /// <summary>
     /// Last and only page of the wizard: signs in, lists calendars and writes the chosen ones plus
@@ -22,6 +20,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
     /// </summary>
     public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEditorWizardState>
     {
+        /// <summary>Credentials that expire within this many minutes are renewed before use.</summary>
+        public const int CredentialsMinutesWillBeValidFor = 5;
+
         private readonly ITimelineFactory timelineFactory;
         private readonly Office365Authentication authentication;
         private readonly Office365Credentials credentialers;
@@ -224,7 +225,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                     // After ConfigureAwait(false) the rest of this method may run off the UI
                     // thread, so command state is changed through the dispatcher below.
-                    await this.authentication.RefreshTokenSilentlyAsync(useLastAccount: this.isFirstLoading == false, this.cancellationTokenSource.Token).ConfigureAwait(false);
+                    await this.authentication.RefreshTokenSilentlyAsync(shouldAuthenticate: this.isFirstLoading == false, this.cancellationTokenSource.Token).ConfigureAwait(false);
 
                     // Calendars are listed only after the token refresh succeeds; any failure in
                     // either step lands in the catch and hides the list.
@@ -307,10 +308,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 // A new timeline is created only when nothing is being edited; otherwise the
                 // edited instance is changed in place.
                 var timeline = this.State.EditedTimeline == null
-                               ? (ExchangeCalendarTimeline)this.timelineFactory.Create(ExchangeCalendarTimeline.SourceTypeName, ExchangeCalendarTimeline.SourceTypeName)
+                               ? (ExchangeCalendarTimeline)this.timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.SourceTypeName, ExchangeCalendarLoaderPluginConstants.SourceTypeName)
                                : (ExchangeCalendarTimeline)this.State.EditedTimeline;
 
-                timeline.SourceTypeName = ExchangeCalendarTimeline.SourceTypeName;
+                timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
                 timeline.DisplayName = !string.IsNullOrEmpty(this.Title) ? this.Title : Translation.Current["ourlook_timeline_tab_name"];
                 timeline.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(this.UpdateInterval) ? 5 : int.Parse(this.UpdateInterval));
                 timeline.Color = this.GetColor();
