@@ -94,6 +94,7 @@ public class CustomTitleTests : IDisposable
 
     [Theory]
     [InlineData(null, null, "template", null)]
+    [InlineData(null, "new", "new", null)]
     [InlineData("template", null, "template", null)]
     [InlineData("old", null, "old", null)]
     [InlineData("old", "template", "old", null)]
