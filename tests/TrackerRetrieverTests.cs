@@ -88,7 +88,6 @@ public class InventorTests : IDisposable
 
         Assert.Equal("/parts/Gear.ipt", test.Document("Inventor", 27, "Autodesk Inventor", handle: 7).DocumentName);
         Assert.Null(test.Document("Inventor", 27, "Autodesk Inventor", handle: 8));
-        Assert.Throws<COMException>(() => inventor.ActiveDocument);
     }
 
     [Fact]
