@@ -41,18 +41,19 @@ public class GoogleCalendarService
         GoogleWebAuthorizationBroker.AuthorizeAsync(Secrets, Scopes, timelineKey, token, new FileDataStore(_tokenDir, true));
 
     public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey) =>
-        (await GetItems(timelineKey, "users/me/calendarList"))
+        (await GetItems(await GetAccessToken(timelineKey), "users/me/calendarList"))
         .Select(calendar => new GoogleCalendarListItem { Id = calendar.GetProperty("id").GetString() })
         .ToArray();
 
     /// <summary>The asked calendars with their events in the range, recurring events expanded.</summary>
     public async Task<GoogleCalendarWithEvents[]> GetCalendarEvents(string timelineKey, DateTime from, DateTime to, string[] calendarIds)
     {
+        var accessToken = await GetAccessToken(timelineKey);
         var result = new List<GoogleCalendarWithEvents>();
-        foreach (var calendar in (await GetItems(timelineKey, "users/me/calendarList")).Where(c => calendarIds.Contains(c.GetProperty("id").GetString())))
+        foreach (var calendar in (await GetItems(accessToken, "users/me/calendarList")).Where(c => calendarIds.Contains(c.GetProperty("id").GetString())))
         {
             var id = calendar.GetProperty("id").GetString();
-            var events = await GetItems(timelineKey,
+            var events = await GetItems(accessToken,
                 $"calendars/{Uri.EscapeDataString(id)}/events?singleEvents=true&timeMin={Uri.EscapeDataString(new DateTimeOffset(from).ToString("o"))}&timeMax={Uri.EscapeDataString(new DateTimeOffset(to).ToString("o"))}");
             result.Add(new GoogleCalendarWithEvents
             {
@@ -81,11 +82,12 @@ public class GoogleCalendarService
             ? DateTimeOffset.Parse(dateTime.GetString()).ToLocalTime()
             : new DateTimeOffset(DateTime.Parse(time.GetProperty("date").GetString()));
 
-    /// <summary>The items of every page of a list request, asked with the key's credential.</summary>
-    private async Task<List<JsonElement>> GetItems(string timelineKey, string path)
+    private async Task<string> GetAccessToken(string timelineKey) =>
+        await (await GetCredentialsAsync(timelineKey, CancellationToken.None)).GetAccessTokenForRequestAsync();
+
+    /// <summary>The items of every page of a list request.</summary>
+    private async Task<List<JsonElement>> GetItems(string accessToken, string path)
     {
-        var credential = await GetCredentialsAsync(timelineKey, CancellationToken.None);
-        var accessToken = await credential.GetAccessTokenForRequestAsync();
         var items = new List<JsonElement>();
         string pageToken = null;
         do

@@ -175,8 +175,8 @@ public sealed class CalendarService : IAsyncDisposable
                 new XElement(t + "ItemId", new XAttribute("Id", e.Id), new XAttribute("ChangeKey", "1")),
                 new XElement(t + "Subject", e.Subject),
                 new XElement(t + "Categories", (e.Categories ?? []).Select(c => new XElement(t + "String", c))),
-                new XElement(t + "Start", e.Start.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture)),
-                new XElement(t + "End", e.End.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture)),
+                new XElement(t + "Start", EwsTime(e.Start)),
+                new XElement(t + "End", EwsTime(e.End)),
                 new XElement(t + "IsAllDayEvent", e.IsAllDay ? "true" : "false"),
                 new XElement(t + "Location", e.Location ?? "")));
             var response = new XDocument(new XElement(soap + "Envelope", new XElement(soap + "Body",
@@ -187,6 +187,9 @@ public sealed class CalendarService : IAsyncDisposable
             return Results.Text(response.ToString(SaveOptions.DisableFormatting), "text/xml; charset=utf-8");
         });
     }
+
+    // Exchange Web Services gives times in UTC.
+    private static string EwsTime(DateTimeOffset time) => time.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
 
     public async ValueTask DisposeAsync()
     {

@@ -47,15 +47,24 @@ namespace Finkit.ManicTime.Shared.AppSettings
 
         private sealed class Snapshot(Dictionary<string, object> values) : IGlobalAppSettingsSnapshot
         {
-            public T Get<T>(string name)
-            {
-                if (!values.TryGetValue(name, out var value) || value == null)
-                    return default;
-                if (value is T typed)
-                    return typed;
-                var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
-                return (T)(type == typeof(TimeSpan) ? TimeSpan.Parse(value.ToString()!) : Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture));
-            }
+            public T Get<T>(string name) => values.TryGetValue(name, out var value) ? StoredValue.ConvertTo<T>(value) : default;
+        }
+    }
+}
+
+namespace Finkit.ManicTime
+{
+    /// <summary>Reads a stored setting or property, kept as given or as text, as the type asked for.</summary>
+    internal static class StoredValue
+    {
+        public static T ConvertTo<T>(object value)
+        {
+            if (value == null)
+                return default;
+            if (value is T typed)
+                return typed;
+            var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+            return (T)(type == typeof(TimeSpan) ? TimeSpan.Parse(value.ToString()!) : Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture));
         }
     }
 }

@@ -11,18 +11,15 @@ namespace Finkit.ManicTime.Common.Servers.Repositories
     /// <summary>Protects stored passwords.</summary>
     public interface IPE
     {
-        string Encrypt(string password);
         string Decrypt(string encryptedPassword);
     }
 
     /// <summary>
     /// The host protects passwords with a machine-bound key that can't be had here; this stand-in
-    /// only encodes them (Base64 of UTF-8).
+    /// reads them as Base64 of UTF-8.
     /// </summary>
     public class PasswordProtection : IPE
     {
-        public string Encrypt(string password) => Convert.ToBase64String(Encoding.UTF8.GetBytes(password));
-
         public string Decrypt(string encryptedPassword) => Encoding.UTF8.GetString(Convert.FromBase64String(encryptedPassword));
     }
 }

@@ -69,8 +69,9 @@ namespace Finkit.ManicTime.Shared.Helpers
         /// <summary>A "#RRGGBB" or "#AARRGGBB" colour packed as 0xAARRGGBB.</summary>
         public static int ToArgb(string hexColor)
         {
-            var value = uint.Parse(hexColor.TrimStart('#'), NumberStyles.HexNumber);
-            return unchecked((int)(hexColor.TrimStart('#').Length <= 6 ? value | 0xFF000000 : value));
+            var digits = hexColor.TrimStart('#');
+            var value = uint.Parse(digits, NumberStyles.HexNumber);
+            return unchecked((int)(digits.Length <= 6 ? value | 0xFF000000 : value));
         }
 
         public static int ToRgb(this string hexColor) => ToArgb(hexColor);

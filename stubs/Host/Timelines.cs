@@ -71,9 +71,8 @@ namespace Finkit.ManicTime.Plugins.Timelines
         protected T GetPropertyValueOrDefault<T>(string name) => Properties.TryGetValue(name, out var value) switch
         {
             false => default,
-            _ when value is T typed => typed,
             _ when value is JsonElement json => (T)(Properties[name] = json.Deserialize<T>()),
-            _ => (T)Convert.ChangeType(value, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T)),
+            _ => StoredValue.ConvertTo<T>(value),
         };
     }
 

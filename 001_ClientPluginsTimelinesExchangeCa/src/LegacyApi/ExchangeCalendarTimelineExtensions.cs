@@ -1,12 +1,9 @@
 namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 {
-    /// <summary>What a legacy (user name and password) timeline stores, under these members' names.</summary>
+    /// <summary>The names under which a legacy (user name and password) timeline stores its account.</summary>
     public static class ExchangeCalendarTimelineExtensions
     {
-        public static string PasswordEncrypted(this ExchangeCalendarTimeline timeline) =>
-            timeline.Properties.TryGetValue(nameof(PasswordEncrypted), out var value) ? value?.ToString() : null;
-
-        public static string Office365Username(this ExchangeCalendarTimeline timeline) =>
-            timeline.Properties.TryGetValue(nameof(Office365Username), out var value) ? value?.ToString() : null;
+        public const string PasswordEncrypted = nameof(PasswordEncrypted);
+        public const string Office365Username = nameof(Office365Username);
     }
 }
