@@ -10,7 +10,7 @@ namespace Tests;
 
 public class GoogleCalendarTests : IAsyncLifetime
 {
-    private static readonly DateTime Day = new(2026, 12, 14);
+    private static readonly DateTime Day = new(2026, 12, 1);
     private readonly TestHost test = new();
     private CalendarService server;
 
@@ -68,7 +68,7 @@ public class GoogleCalendarTests : IAsyncLifetime
         var (result, error) = test.Host.LoadDay(Timeline("good", "work"), Day);
 
         Assert.Null(error);
-        Assert.Equal(["14 00:00-14 02:00 Work Night shift", "14 00:00-15 00:00 Work Holiday", "14 09:00-14 09:15 Work Standup"],
+        Assert.Equal(["01 00:00-01 02:00 Work Night shift", "01 00:00-02 00:00 Work Holiday", "01 09:00-01 09:15 Work Standup"],
             result.Activities.Select(Line).Order());
         var group = result.Activities[0].Group;
         Assert.Equal(("work", unchecked((int)0xFF4986E7)), (group.SourceId, group.Color));
@@ -77,10 +77,10 @@ public class GoogleCalendarTests : IAsyncLifetime
     [Fact]
     public void FetchGoesDayByDayNewestFirst()
     {
-        var activities = test.Host.Fetch(Timeline("good", "work", "home"), 20261213, 20261214).Select(Line).ToArray();
+        var activities = test.Host.Fetch(Timeline("good", "work", "home"), 20261130, 20261201).Select(Line).ToArray();
 
-        Assert.Equal(["14 00:00-15 00:00 Work Holiday", "14 15:00-14 16:00 Home Dentist", "14 09:00-14 09:15 Work Standup", "14 00:00-14 02:00 Work Night shift",
-            "13 22:00-14 00:00 Work Night shift", "13 10:00-13 11:00 Work Review"], activities);
+        Assert.Equal(["01 00:00-02 00:00 Work Holiday", "01 15:00-01 16:00 Home Dentist", "01 09:00-01 09:15 Work Standup", "01 00:00-01 02:00 Work Night shift",
+            "30 22:00-01 00:00 Work Night shift", "30 10:00-30 11:00 Work Review"], activities);
     }
 
     [Fact]

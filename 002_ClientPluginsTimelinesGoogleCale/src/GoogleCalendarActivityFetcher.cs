@@ -7,6 +7,7 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Shared.Time;
@@ -29,8 +30,8 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
     }
 
     /// <summary>
-    /// Walks the range from endDate down to startDate inclusive, so days come out newest first; if
-    /// startDate is greater than endDate nothing is yielded.
+    /// Walks the range from endDate down to startDate inclusive, one calendar day at a time, so days
+    /// come out newest first; if startDate is greater than endDate nothing is yielded.
     /// </summary>
     public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
     {
@@ -39,7 +40,7 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
         // The day start shift is read once per enumeration, so every day in the range uses the
         // same shift even if the setting changes mid-way.
         DayStartShift dayStartShift = _globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
-        for (var date = endDate; date >= startDate; date--)
+        for (var date = endDate; date >= startDate; date = int.Parse(WindowsDayStartShiftHelper.AsStartDateTime(date, TimeSpan.Zero).AddDays(-1).ToString("yyyyMMdd", CultureInfo.InvariantCulture)))
         {
             // Each day is fetched separately with its window moved by the day start shift, so a
             // day's events are the ones inside that shifted window.

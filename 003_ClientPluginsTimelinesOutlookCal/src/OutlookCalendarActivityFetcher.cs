@@ -10,6 +10,7 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace ClientPlugins.Timelines.OutlookCalendar;
@@ -37,9 +38,9 @@ public class OutlookCalendarActivityFetcher : IActivityFetcher
 
         var startShift = globalAppSettings.GetSnapshot().GetDayStartShift();
 
-        // Walks from endDate back to startDate so days come out newest first; if startDate is
-        // after endDate, nothing is returned.
-        for (var i = endDate; i >= startDate; i--)
+        // Walks from endDate back to startDate one calendar day at a time, so days come out newest
+        // first; if startDate is after endDate, nothing is returned.
+        for (var i = endDate; i >= startDate; i = int.Parse(i.AsStartDateTime(TimeSpan.Zero).AddDays(-1).ToString("yyyyMMdd", CultureInfo.InvariantCulture)))
         {
             // Day bounds are shifted by the configured day start, so each day covers one shifted
             // day rather than midnight to midnight.
