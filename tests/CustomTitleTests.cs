@@ -66,12 +66,13 @@ public class CustomTitleTests : IDisposable
     public void RulesAreReadAsTheirColumnsSay()
     {
         Write(CommonRules, "skip\t^(.*)$", "both\t^(.*)$\t\tcommon-$1");
-        Write(LocalRules, "skip\t^Doc (\\w+)$\t\tX$1", "fallback\t^(\\w+) - .*$\t^\\w+ - (.*)$", "empty\t^Untitled(.*)$", "empty\t^(.*)$", "both\t^(.*)$\t\tlocal-$1");
+        Write(LocalRules, "skip\t^Doc (\\w+)$\t\tX$1", "fallback\t^(\\w+) - .*$\t^\\w+ - (.*)$", "replace\t^(\\w+) - .*$\t^\\w+ - (.*)$\t\tfile-$1", "empty\t^Untitled(.*)$", "empty\t^(.*)$", "both\t^(.*)$\t\tlocal-$1");
 
         Assert.Equal("Xabc", Name("skip", "Doc abc", 1));
         Assert.Equal("Other", Name("skip", "Other", 2));
         var fallback = test.Document("fallback", 1, "Proj - file.txt", Environment.ProcessId, 3);
         Assert.Equal(("Proj", "file.txt"), (fallback.DocumentGroupName, fallback.DocumentName));
+        Assert.Equal("file-file.txt", Name("replace", "Proj - file.txt", 7));
         Assert.Equal("Untitled", Name("empty", "Untitled", 4));
         Assert.Equal("local-x", Name("both", "x", 5));
         Assert.Null(Name("none", "x", 6));

@@ -2,6 +2,7 @@ using CalendarServer;
 using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
+using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using ManicTime.Office365Calendar;
@@ -76,6 +77,24 @@ public class ExchangeCalendarTests : IAsyncLifetime
     {
         Assert.Equal(["14 00:00-14 02:00 Work Night shift", "14 00:00-15 00:00 Work Holiday (inactive)", "14 09:00-14 09:15 Work Standup @ Room 1 [Team]", "14 15:00-14 16:00 Home Dentist"],
             Day14(Office365("token-1", "work", "home")));
+    }
+
+    [Fact]
+    public void EachTimelineOfALoadIsReportedOnceWithItsOwnCalendars()
+    {
+        var (work, home) = (Office365("token-1", "work"), Office365("token-1", "home"));
+        var reports = new List<KeyValuePair<Timeline, DayViewLoadResult>>();
+        var done = new CountdownEvent(2);
+
+        test.Host.Registry.DayViewLoaders[ExchangeCalendarLoaderPluginConstants.TimelineTypeName].BeginLoad(new Dictionary<Timeline, object> { [work] = null, [home] = null }, Day, Day.AddDays(1),
+            (results, _) =>
+            {
+                lock (reports) reports.AddRange(results);
+                done.Signal();
+            });
+
+        Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Equal([(work, "Work"), (home, "Home")], reports.Select(r => (r.Key, r.Value.Activities.Select(a => a.Group.DisplayName).Distinct().Single())));
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using CalendarServer;
 using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -111,6 +112,20 @@ public class GoogleCalendarTests : IAsyncLifetime
         Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
         Assert.Contains(reports, r => r.Item1 == refused && r.Item2 == null && r.Item3 != null);
         Assert.Contains(reports, r => r.Item1 == good && r.Item2.Activities.Length == 3);
+    }
+
+    [Fact]
+    public async Task EditingWizardReportsACalendarListThatFails()
+    {
+        var wizard = (AddGoogleCalendarTimelineViewModel)test.Host.Registry.AddTimelineViewModelFactories[GoogleCalendarPlugin.SourceTypeName]();
+        wizard.State = new TimelineEditorWizardState { EditedTimeline = Timeline("refused", "work") };
+
+        wizard.OnViewLoaded(false);
+        for (var i = 0; wizard.AuthorizeCommand.CanExecute && i < 300; i++)
+            await Task.Delay(100);
+
+        Assert.False(wizard.AuthorizeCommand.CanExecute);
+        Assert.NotNull(wizard.Error);
     }
 
     public async Task DisposeAsync()

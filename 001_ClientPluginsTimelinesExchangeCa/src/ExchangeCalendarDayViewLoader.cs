@@ -55,9 +55,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         var activitiesMapped = ExchangeCalendarImporter.GetEvents(exchangeTimeline, createGroup, createActivity,
                             fromLocalTime, toLocalTime, office365CalenderService, pe.Decrypt, dayStartShift);
                         
-                        // Every timeline in the request gets the same mapped activities and an
+                        // Each timeline is reported on its own, with its mapped activities and an
                         // empty folder list.
-                        onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a
+                        onLoadComplete(new[] { timeline }.ToDictionary(a => a, a
                             => new DayViewLoadResult(activitiesMapped, new Folder[0], null)),
                             null);
                     }

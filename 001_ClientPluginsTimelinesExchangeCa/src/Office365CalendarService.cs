@@ -106,6 +106,7 @@ public class Office365CalendarService
         timeline.ValidUntilUtc = _globCredentials.ValidUntilUtc.FormatIso8601();
         // The token cache is stored as an int per byte.
         timeline.SerializedTokenCache = _globCredentials.SerializedTokenCache!.Select(x => (int)x).ToArray();
+        timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
         var task = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None);
         // Blocks until the save finishes because the timestamp it returns must be copied back
         // before the timeline is used again.
@@ -113,6 +114,5 @@ public class Office365CalendarService
         var resultTimeline = task.Result;
         // Keeps the local timeline in step with the saved one.
         timeline.Timestamp = resultTimeline.Timestamp;
-        timeline.SerializedTokenCacheFormat = _globCredentials.SerializedTokenCacheFormat;
     }
 }

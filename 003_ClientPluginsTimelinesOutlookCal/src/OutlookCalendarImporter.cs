@@ -211,6 +211,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
               resultItem = InvokeMember(restrictedItems, "GetNext", BindingFlags.InvokeMethod | BindingFlags.Static, null);
             }
 
+            Marshal.ReleaseComObject(restrictedItems);
             Marshal.ReleaseComObject(calendarItems);
             Marshal.ReleaseComObject(calendarFolder);
           }
@@ -247,7 +248,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         outlookApplication = Activator.CreateInstance(typeFromProgId);
 
         object session = InvokeMember(outlookApplication, "Session", BindingFlags.GetProperty | BindingFlags.Static);
-        object rootFolders = InvokeMember(session, "Store", BindingFlags.GetProperty | BindingFlags.Static);
+        object rootFolders = InvokeMember(session, "Folders", BindingFlags.GetProperty | BindingFlags.Static);
 
         List<OutlookCalendarFolder> list = new List<OutlookCalendarFolder>();
         AddCalendarFolders(list, "", rootFolders, 0);

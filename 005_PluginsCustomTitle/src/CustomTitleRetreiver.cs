@@ -292,7 +292,7 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
                         TitlePattern = csv[1].Trim(),
                         FallbackPattern = GetRuleColumn(csv, 2),
                         TitleReplacement = GetRuleColumn(csv, 3),
-                        FallbackReplacement = GetRuleColumn(csv, 6)
+                        FallbackReplacement = GetRuleColumn(csv, 4)
                     };
                 }).ToArray();
         }

@@ -202,10 +202,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 // Makes the first refresh use the credentials just loaded from the timeline
                 // instead of the last signed-in account.
                 this.isFirstLoading = true;
-                this.TestConnection();
                 // The automatic test replaces the manual one; the button is enabled again only
                 // when a test fails.
                 this.TestConnectionCommand.CanExecute = false;
+                this.TestConnection();
             }
         }
 
@@ -249,6 +249,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             {
                 this.ShowCancelButton = false;
                 this.IsRefreshing = false;
+                this.isFirstLoading = false;
                 // Cleared so that OnCancel does nothing once no refresh is running.
                 this.cancellationTokenSource = null;
             }
@@ -380,10 +381,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             // Cancel only acts while a refresh is running: it stops the token request and closes
             // the wizard. With no refresh running, nothing happens here.
-            if (this.cancellationTokenSource != null)
+            var source = this.cancellationTokenSource;
+            if (source != null)
             {
-                this.cancellationTokenSource.Cancel();
-                this.cancellationTokenSource.Dispose();
+                source.Cancel();
+                source.Dispose();
                 this.OnCloseRequested(MessageButtons.Cancel);
             }
         }

@@ -253,8 +253,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     : this.State.EditedTimeline.DisplayName;
 
                 // When editing, the list is loaded straight away with the stored key, so the
-                // earlier selection appears checked.
-                await this.UpdateCalendarList();
+                // earlier selection appears checked. A fetch error is reported through Error.
+                try
+                {
+                    await this.UpdateCalendarList();
+                }
+                catch (Exception exception)
+                {
+                    this.Error = exception;
+                }
             }
 
             // Sign-in is offered only for new timelines. An edited timeline keeps its stored key
@@ -304,7 +311,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 ? this.Title
                 : Translation.Current["!GoogleCalendarPlugin.EditTimeline.Wizard.DefaultTimelineName"];
             timeline.UpdateInterval = TimeSpan.FromMinutes(10);
-            var checkedGoogleList = this.CalendarList
+            var checkedGoogleList = (this.CalendarList ?? Array.Empty<GoogleCalendarListItem>())
                 .Where(google => google.IsChecked)
                 .ToArray();
             // At least one calendar must be checked. Otherwise the wizard stays on this page and
@@ -373,6 +380,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 try
                 {
+                    this.Error = null;
                     this.IsRefreshing = true;
                     this.cancellationTokenSource = new CancellationTokenSource();
                     this.ShowCancelButton = true;

@@ -114,7 +114,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
         // Records sharing a name without extension collapse to the one with the latest
         // ModifiedUtc, so the dictionary never sees duplicate keys.
         _documentCaches[majorVersion] = ReadDocumentCache(cacheFileInfo)
-            .Select(v => new
+            ?.Select(v => new
             {
                 FileNameWithoutExtension = Path.GetFileNameWithoutExtension(v.FileName),
                 RecentFile = v,
@@ -126,7 +126,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
     }
 
     [SuppressMessage("ReSharper", "CognitiveComplexity")]
-    private DocumentRecord[] ReadDocumentCache(FileInfo cacheFileInfo)
+    private DocumentRecord[]? ReadDocumentCache(FileInfo cacheFileInfo)
     {
         try
         {
@@ -137,7 +137,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
         catch (Exception ex)
         {
             ApplicationLog.WriteError($"Failed parsing cache file {cacheFileInfo.FullName}", ex);
-            return Array.Empty<DocumentRecord>();
+            return null;
         }
     }
 
