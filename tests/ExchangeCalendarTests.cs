@@ -2,7 +2,6 @@ using CalendarServer;
 using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
-using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using ManicTime.Office365Calendar;
@@ -83,18 +82,9 @@ public class ExchangeCalendarTests : IAsyncLifetime
     public void EachTimelineOfALoadIsReportedOnceWithItsOwnCalendars()
     {
         var (work, home) = (Office365("token-1", "work"), Office365("token-1", "home"));
-        var reports = new List<KeyValuePair<Timeline, DayViewLoadResult>>();
-        var done = new CountdownEvent(2);
 
-        test.Host.Registry.DayViewLoaders[ExchangeCalendarLoaderPluginConstants.TimelineTypeName].BeginLoad(new Dictionary<Timeline, object> { [work] = null, [home] = null }, Day, Day.AddDays(1),
-            (results, _) =>
-            {
-                lock (reports) reports.AddRange(results);
-                done.Signal();
-            });
-
-        Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
-        Assert.Equal([(work, "Work"), (home, "Home")], reports.Select(r => (r.Key, r.Value.Activities.Select(a => a.Group.DisplayName).Distinct().Single())));
+        Assert.Equal([(work, "Work"), (home, "Home")],
+            test.LoadDayReports(Day, work, home).Select(r => (r.Timeline, r.Result.Activities.Select(a => a.Group.DisplayName).Distinct().Single())));
     }
 
     [Fact]

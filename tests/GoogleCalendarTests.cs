@@ -2,7 +2,6 @@ using CalendarServer;
 using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Client.Main.Views;
-using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Xunit;
@@ -99,19 +98,11 @@ public class GoogleCalendarTests : IAsyncLifetime
     public void FailingTimelineReportsItsErrorAndTheOtherStillLoads()
     {
         var (good, refused) = (Timeline("good", "work"), Timeline("refused", "work"));
-        var reports = new List<(Timeline, DayViewLoadResult, Exception)>();
-        var done = new CountdownEvent(2);
 
-        test.Host.Registry.DayViewLoaders[GoogleCalendarPlugin.TimelineTypeName].BeginLoad(new Dictionary<Timeline, object> { [refused] = null, [good] = null }, Day, Day.AddDays(1),
-            (results, error) =>
-            {
-                lock (reports) reports.AddRange(results.Select(r => (r.Key, r.Value, error)));
-                done.Signal();
-            });
+        var reports = test.LoadDayReports(Day, refused, good);
 
-        Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
-        Assert.Contains(reports, r => r.Item1 == refused && r.Item2 == null && r.Item3 != null);
-        Assert.Contains(reports, r => r.Item1 == good && r.Item2.Activities.Length == 3);
+        Assert.Contains(reports, r => r.Timeline == refused && r.Result == null && r.Error != null);
+        Assert.Contains(reports, r => r.Timeline == good && r.Result.Activities.Length == 3);
     }
 
     [Fact]

@@ -1,5 +1,7 @@
 using Example;
+using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Xunit;
 
@@ -23,7 +25,7 @@ public sealed class TestHost : IDisposable
 
     /// <summary>Checks that a calendar plug-in registered its timeline type and everything that goes with it.</summary>
     public void AssertCalendarRegistered<TTimeline, TLoader, TFetcher, TWizard>(string timelineTypeName, string sourceTypeName)
-        where TTimeline : Finkit.ManicTime.Plugins.Timelines.Timeline
+        where TTimeline : Timeline
     {
         var registry = Host.Registry;
         Assert.Contains(registry.TimelineTypes, t => t.Name == timelineTypeName);
@@ -32,6 +34,23 @@ public sealed class TestHost : IDisposable
         Assert.IsType<TLoader>(registry.DayViewLoaders[timelineTypeName]);
         Assert.IsType<TFetcher>(registry.ActivityFetchers[timelineTypeName]);
         Assert.IsType<TWizard>(registry.AddTimelineViewModelFactories[sourceTypeName]());
+    }
+
+    /// <summary>Loads one day of several timelines of one type in a single request and gathers every report, one expected per timeline.</summary>
+    public List<(Timeline Timeline, DayViewLoadResult Result, Exception Error)> LoadDayReports(DateTime day, params Timeline[] timelines)
+    {
+        var reports = new List<(Timeline, DayViewLoadResult, Exception)>();
+        var done = new CountdownEvent(timelines.Length);
+
+        Host.Registry.DayViewLoaders[timelines[0].TimelineType.Name].BeginLoad(timelines.ToDictionary(t => t, _ => (object)null), day, day.AddDays(1),
+            (results, error) =>
+            {
+                lock (reports) reports.AddRange(results.Select(r => (r.Key, r.Value, error)));
+                done.Signal();
+            });
+
+        Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+        return reports;
     }
 
     public void Dispose()
