@@ -85,6 +85,10 @@ public class ExchangeCalendarTests : IAsyncLifetime
 
         Assert.Equal([(work, "Work"), (home, "Home")],
             test.LoadDayReports(Day, work, home).Select(r => (r.Timeline, r.Result.Activities.Select(a => a.Group.DisplayName).Distinct().Single())));
+
+        // A timeline that fails later in the request leaves the ones already reported alone.
+        var refused = Office365("token-2", "home");
+        Assert.Equal([(work, true), (refused, false)], test.LoadDayReports(Day, work, refused).Select(r => (r.Timeline, r.Result != null)));
     }
 
     [Fact]

@@ -39,6 +39,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // rather than the caller's.
             ThreadHelper.QueueUserWorkItem(() =>
             {
+                // Timelines not reported yet; only these get the null result of a failure.
+                var unreported = timelinesWithTimestamps.Keys.ToList();
                 try
                 {
                     foreach (var timeline in timelinesWithTimestamps.Keys)
@@ -60,17 +62,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         onLoadComplete(new[] { timeline }.ToDictionary(a => a, a
                             => new DayViewLoadResult(activitiesMapped, new Folder[0], null)),
                             null);
+                        unreported.Remove(timeline);
                     }
                 }
                 catch (EWSNotLicensedException)
                 {
-                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), null);
+                    onLoadComplete(unreported.ToDictionary(a => a, a => (DayViewLoadResult)null), null);
                 }
                 catch (Office365ExceptionBase)
                 {
                     // Other calendar-service exceptions are treated the same way as the unlicensed
                     // case. Only these exception types are turned into empty results.
-                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), null);
+                    onLoadComplete(unreported.ToDictionary(a => a, a => (DayViewLoadResult)null), null);
                 }
             });
         }
