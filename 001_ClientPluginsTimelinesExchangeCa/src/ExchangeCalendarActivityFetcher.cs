@@ -22,13 +22,13 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
     private readonly IPE pe;
     private readonly GlobalAppSettings globalAppSettings;
 
-    public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+    public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE pe, GlobalAppSettings globalAppSettings)
     {
         this.timelineEntityFactory = timelineEntityFactory;
         this.credentials = credentials;
         this.office365CalenderService = office365CalenderService;
 
-        this.pe = iIpe;
+        this.pe = pe;
         this.globalAppSettings = globalAppSettings;
     }
 
@@ -53,9 +53,7 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
             items.AddRange(ExchangeCalendarImporter.GetEvents(exchangeTimeline, createGroup, createActivity, day, day.AddDays(1), office365CalenderService, pe.Decrypt, dayStartShift));
 
         // Activities come back ordered by end time.
-        var iCals = items
-            .OrderBy(a => a.EndTime);
-        foreach (var activity in iCals)
+        foreach (var activity in items.OrderBy(a => a.EndTime))
         {
             yield return activity;
         }

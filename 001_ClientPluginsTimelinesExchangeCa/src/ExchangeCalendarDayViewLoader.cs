@@ -24,12 +24,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly IPE pe;
         private readonly GlobalAppSettings globalAppSettings;
         
-        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE pe, GlobalAppSettings globalAppSettings)
         {
             this.timelineEntityFactory = timelineEntityFactory;
             this.credentials = credentials;
             this.office365CalenderService = office365CalenderService;
-            this.pe = iIpe;
+            this.pe = pe;
             this.globalAppSettings = globalAppSettings;
         }
         

@@ -103,7 +103,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     var activity = getNewActivity();
                     activity.SourceId = eventItem.Id;
 
-                    activity.DisplayName = eventItem.Subject + (!string.IsNullOrEmpty(eventItem.Location?.DisplayName) ? " @ " + eventItem.Location.DisplayName + "" : "") +
+                    activity.DisplayName = eventItem.Subject + (!string.IsNullOrEmpty(eventItem.Location?.DisplayName) ? " @ " + eventItem.Location.DisplayName : "") +
                                            (eventItem.Categories != null && eventItem.Categories.Count > 0 ? " [" + string.Join(", ", eventItem.Categories) + "]" : "");
 
                     var extra = eventItem.Subject;
@@ -153,7 +153,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             group.DisplayName = name;
             group.DisplayKey = group.DisplayName;
-            group.Color = hexaColor != null ? hexaColor.ToRgb() : ColorHelper.RgbValuesToColor(0, 0, 130);
+            group.Color = hexaColor != null ? hexaColor.ToRgb() : Office365DefaultCalendarColor.Get();
             group.SourceId = name;
             return group;
         }

@@ -15,7 +15,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 	{
 		private readonly Office365Credentials _globalCredentials;
 		private byte[] _tokenCache;
-		private const string authorityVersion = "MsalV3";
+		private const string tokenCacheFormat = "MsalV3";
 
 		public Office365Authentication(Office365Credentials globalCredentials)
 		{
@@ -27,7 +27,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			IPublicClientApplication application = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId).WithAuthority(AadAuthorityAudience.AzureAdAndPersonalMicrosoftAccount, true).WithRedirectUri(AuthenticationConstants.ReplyUri).Build();
 			application.UserTokenCache.SetAfterAccess(this.OnTokenCacheCompleted);
 			AuthenticationResult authenticationResult = await application.AcquireTokenInteractive(AuthenticationConstants.GraphScopes).ExecuteAsync(cancellationToken);
-			this._globalCredentials.SetGlobalCredentials(authenticationResult, this._tokenCache, authorityVersion);
+			this._globalCredentials.SetGlobalCredentials(authenticationResult, this._tokenCache, tokenCacheFormat);
 		}
 
 		public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate, CancellationToken cancellationToken)
@@ -47,13 +47,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 					// The before-access hook must be set before GetAccountsAsync, or the account
 					// list is read from an empty cache.
 					application.UserTokenCache.SetBeforeAccess(this.OnTokenCacheBeforeAccess);
-					var accounts = (await application.GetAccountsAsync().ConfigureAwait(false));
+					var accounts = await application.GetAccountsAsync().ConfigureAwait(false);
 					application.UserTokenCache.SetAfterAccess(this.OnTokenCacheCompleted);
 					// With no cached account, FirstOrDefault gives null and MSAL asks for user
 					// interaction, which the catch turns into interactive sign-in.
 					AuthenticationResult authenticationResult = await application.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault()).ExecuteAsync();
-					this._globalCredentials.SetGlobalCredentials(authenticationResult, this._tokenCache, authorityVersion);
-					application = null;
+					this._globalCredentials.SetGlobalCredentials(authenticationResult, this._tokenCache, tokenCacheFormat);
 				}
 				catch (Exception ex)
 				{

@@ -25,7 +25,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         private readonly ITimelineFactory timelineFactory;
         private readonly Office365Authentication authentication;
-        private readonly Office365Credentials credentialers;
+        private readonly Office365Credentials credentials;
         private readonly Office365CalendarService office365CalenderService;
         private bool isFirstLoading;
         private DelegateCommand testConnectionCommand;
@@ -162,7 +162,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             Office365CalendarService office365CalenderService)
         {
             this.timelineFactory = timelineFactory;
-            this.credentialers = credentials;
+            this.credentials = credentials;
             this.authentication = authentication;
             this.office365CalenderService = office365CalenderService;
 
@@ -192,7 +192,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 // Seeds the shared credentials from what the timeline stored, so the silent
                 // refresh below can reuse them without a new sign-in.
                 if (exchangeTimeline.AccessToken != null)
-                    this.credentialers.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
+                    this.credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
 
                 // Stored as whole seconds in invariant culture, e.g. 5 minutes gives "300"; a
                 // fractional value such as "2.5" fails the integer check on save and falls back to
@@ -263,7 +263,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             {
                 // Guarantees that the int.Parse in CreateTimeline gets an integer, e.g. "abc" or
                 // "" becomes "5", giving a 5-second interval.
-                if (string.IsNullOrEmpty(this.UpdateInterval) || int.TryParse(this.UpdateInterval, out var result) == false)
+                if (string.IsNullOrEmpty(this.UpdateInterval) || int.TryParse(this.UpdateInterval, out _) == false)
                     this.UpdateInterval = "5";
 
                 if (this.CreateTimeline())
@@ -320,12 +320,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 // Old property keys are removed so they are not saved next to the typed credential
                 // fields set below.
                 timeline.Properties.TryRemove("AccessToken", out _);
-                timeline.SerializedTokenCacheFormat = this.credentialers.SerializedTokenCacheFormat;
-                timeline.AccessToken = this.credentialers.AccessToken;
-                if (this.credentialers.SerializedTokenCache != null)
-                    timeline.SerializedTokenCache = this.credentialers.SerializedTokenCache.Select(d => (int)d).ToArray();
+                timeline.SerializedTokenCacheFormat = this.credentials.SerializedTokenCacheFormat;
+                timeline.AccessToken = this.credentials.AccessToken;
+                if (this.credentials.SerializedTokenCache != null)
+                    timeline.SerializedTokenCache = this.credentials.SerializedTokenCache.Select(d => (int)d).ToArray();
                 // Expiry is saved as ISO 8601 text.
-                timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(this.credentialers.ValidUntilUtc);
+                timeline.ValidUntilUtc = this.credentials.ValidUntilUtc.FormatIso8601();
 
                 timeline.Properties.TryRemove("RefreshToken", out _);
 
