@@ -44,7 +44,7 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
         {
             // Each day is fetched separately with its window moved by the day start shift, so a
             // day's events are the ones inside that shifted window.
-            var relevantEvents = _googleCalendarImporter.GetEvents(googleCalendarTimeline.TimelineKey, createGroup: () => _timelineEntityFactory.Create<Group>(timeline), createActivity: () => _timelineEntityFactory.Create<Activity>(timeline), calendarIds: googleCalendarTimeline.CalendarsToShow, from: WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan)dayStartShift), to: WindowsDayStartShiftHelper.AsEndDateTime(date, (TimeSpan)dayStartShift));
+            var relevantEvents = _googleCalendarImporter.GetEvents(googleCalendarTimeline.TimelineKey, createGroup: () => _timelineEntityFactory.Create<Group>(timeline), createActivity: () => _timelineEntityFactory.Create<Activity>(timeline), calendarIds: googleCalendarTimeline.CalendarsToShow, from: WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift), to: WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift));
             // Sorting by end time descending within each day keeps the whole sequence newest first
             // across day boundaries.
             foreach(var evt in relevantEvents.OrderByDescending(x => x.EndTime))

@@ -38,11 +38,11 @@ public class GoogleCalendarDayViewLoader : IDayViewLoader
                         // or activity is created for the timeline being loaded.
                         onLoadComplete(new[] { t }.ToDictionary(x => x, x => new DayViewLoadResult(_googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)x).TimelineKey, createGroup: () => _timelineEntityFactory.Create<Group>(t), createActivity: () => _timelineEntityFactory.Create<Activity>(t), calendarIds: ((GoogleCalendarTimeline)x).CalendarsToShow, from: fromLocalTime, to: toLocalTime), new Folder[0], null)), null);
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
                         // A failing timeline reports a null result with its exception, and the
                         // loop moves on to the remaining timelines.
-                        onLoadComplete(new[] { t }.ToDictionary(x => x, x => (DayViewLoadResult)null), ex2);
+                        onLoadComplete(new[] { t }.ToDictionary(x => x, x => (DayViewLoadResult)null), ex);
                     }
                 }
             }

@@ -47,14 +47,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 				        var startTime = evt.StartTime;
 				        // Both sides are compared as shifted start dates, so a day start shift
 				        // does not drop an event that covers the day.
-				        var isNotInInterval = startTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate(dayStartShift);
-				        if (isNotInInterval)
+				        var startsAfterFrom = startTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate(dayStartShift);
+				        if (startsAfterFrom)
 					        return false;
 
 				        var endTime = evt.EndTime;
-				        var isNotInInterval2 = endTime.DateTime.FromUnshiftedDateTime() < to.AsStartDate(dayStartShift);
+				        var endsBeforeTo = endTime.DateTime.FromUnshiftedDateTime() < to.AsStartDate(dayStartShift);
 
-				        return !isNotInInterval2;
+				        return !endsBeforeTo;
 			        }
 
 			        // Timed events are all kept and only clipped below.
