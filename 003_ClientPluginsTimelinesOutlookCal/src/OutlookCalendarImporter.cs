@@ -72,27 +72,15 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         try
         {
           IEnumerable groupCategories = (IEnumerable)InvokeMember(outlookNamespace, "Categories", BindingFlags.GetProperty | BindingFlags.Static);
-          IEnumerator groupCategoryEnumerator = groupCategories.GetEnumerator();
-          try
+          foreach (var item in groupCategories)
           {
-            while (groupCategoryEnumerator.MoveNext())
-            {
-              var item = groupCategoryEnumerator.Current;
-              var group = getNewGroup();
-              group.DisplayName = InvokeMember(item, "Name", BindingFlags.GetProperty | BindingFlags.Static).ToString();
-              group.DisplayKey = group.DisplayName;
-              group.Color = OutlookGroups.MapOutlookColorToColor((int)InvokeMember(item, "Color", BindingFlags.GetProperty | BindingFlags.Static));
-              group.SourceId = group.DisplayName;
+            var group = getNewGroup();
+            group.DisplayName = InvokeMember(item, "Name", BindingFlags.GetProperty | BindingFlags.Static).ToString();
+            group.DisplayKey = group.DisplayName;
+            group.Color = OutlookGroups.MapOutlookColorToColor((int)InvokeMember(item, "Color", BindingFlags.GetProperty | BindingFlags.Static));
+            group.SourceId = group.DisplayName;
 
-              groups.Add(group);
-            }
-          }
-          finally
-          {
-            if (groupCategoryEnumerator is IDisposable disposable)
-            {
-              disposable.Dispose();
-            }
+            groups.Add(group);
           }
 
           Marshal.ReleaseComObject(groupCategories);
@@ -104,121 +92,112 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         // Coarse prefilter on overlap, formatted with the current culture; exact overlap is
         // checked again per item below.
         string filter = "[Start] < '" + to.ToString("g") + "' AND [End] > '" + from.ToString("g") + "'";
-        var enumerator = outlookCalendars.GetEnumerator();
-        try
+        foreach (var outlookCalendar in outlookCalendars)
         {
-          while (enumerator.MoveNext())
+          // A null calendar id means the default calendar folder; otherwise the folder is looked
+          // up by its entry id.
+          object calendarFolder = outlookCalendar.OutlookCalendarId == null ? InvokeMember(outlookNamespace, "GetDefaultFolder", BindingFlags.InvokeMethod | BindingFlags.Static, 9) : InvokeMember(session, "GetFolderFromID", BindingFlags.InvokeMethod | BindingFlags.Static, outlookCalendar.OutlookCalendarId);
+          object calendarItems = InvokeMember(calendarFolder, "Items", BindingFlags.InvokeMethod | BindingFlags.Static, null);
+
+          Group calendarGroup = getNewGroup();
+          calendarGroup.Color = outlookCalendar.Color;
+          calendarGroup.DisplayName = outlookCalendar.Name;
+          calendarGroup.DisplayKey = calendarGroup.DisplayName;
+          calendarGroup.SourceId = outlookCalendar.OutlookCalendarId;
+          // Each calendar becomes the fallback group for its own appointments, replacing the
+          // previous calendar's default.
+          groups.SetDefaultGroup(calendarGroup);
+
+          // Sorting by start before enabling recurrences and restricting is needed for recurring
+          // occurrences to be expanded into separate items.
+          InvokeMember(calendarItems, "Sort", BindingFlags.InvokeMethod | BindingFlags.Static, "[Start]", false);
+          InvokeMember(calendarItems, "IncludeRecurrences", BindingFlags.SetProperty | BindingFlags.Static, true);
+          object restrictedItems = InvokeMember(calendarItems, "Restrict", BindingFlags.InvokeMethod | BindingFlags.Static, filter);
+          object resultItem = InvokeMember(restrictedItems, "GetFirst", BindingFlags.InvokeMethod | BindingFlags.Static, null);
+          // Subject groups are per calendar, so the same subject in two calendars yields two
+          // groups.
+          var subjectGroups = new Dictionary<string, Group>();
+
+          while (resultItem != null)
           {
-            var current = enumerator.Current;
-            // A null calendar id means the default calendar folder; otherwise the folder is looked
-            // up by its entry id.
-            object calendarFolder = current.OutlookCalendarId == null ? InvokeMember(outlookNamespace, "GetDefaultFolder", BindingFlags.InvokeMethod | BindingFlags.Static, 9) : InvokeMember(session, "GetFolderFromID", BindingFlags.InvokeMethod | BindingFlags.Static, current.OutlookCalendarId);
-            object calendarItems = InvokeMember(calendarFolder, "Items", BindingFlags.InvokeMethod | BindingFlags.Static, null);
+            DateTime localStart = (DateTime)InvokeMember(resultItem, "LocalStart", BindingFlags.GetProperty | BindingFlags.Static, null);
+            DateTime localEnd = (DateTime)InvokeMember(resultItem, "LocalEnd", BindingFlags.GetProperty | BindingFlags.Static, null);
+            bool allDayEvent = (bool)InvokeMember(resultItem, "AllDayEvent", BindingFlags.GetProperty | BindingFlags.Static, null);
 
-            Group calendarGroup = getNewGroup();
-            calendarGroup.Color = current.Color;
-            calendarGroup.DisplayName = current.Name;
-            calendarGroup.DisplayKey = calendarGroup.DisplayName;
-            calendarGroup.SourceId = current.OutlookCalendarId;
-            // Each calendar becomes the fallback group for its own appointments, replacing the
-            // previous calendar's default.
-            groups.SetDefaultGroup(calendarGroup);
-
-            // Sorting by start before enabling recurrences and restricting is needed for recurring
-            // occurrences to be expanded into separate items.
-            InvokeMember(calendarItems, "Sort", BindingFlags.InvokeMethod | BindingFlags.Static, "[Start]", false);
-            InvokeMember(calendarItems, "IncludeRecurrences", BindingFlags.SetProperty | BindingFlags.Static, true);
-            object restrictedItems = InvokeMember(calendarItems, "Restrict", BindingFlags.InvokeMethod | BindingFlags.Static, filter);
-            object resultItem = InvokeMember(restrictedItems, "GetFirst", BindingFlags.InvokeMethod | BindingFlags.Static, null);
-            // Subject groups are per calendar, so the same subject in two calendars yields two
-            // groups.
-            var subjectGroups = new Dictionary<string, Group>();
-
-            while (resultItem != null)
+            // Timed items must overlap the range and have positive length; all-day items are
+            // kept when their unshifted start is on or before the range's shifted start date.
+            if (!allDayEvent && localStart <= to && localEnd >= from && localStart < localEnd || allDayEvent && localStart.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift))
             {
-              DateTime localStart = (DateTime)InvokeMember(resultItem, "LocalStart", BindingFlags.GetProperty | BindingFlags.Static, null);
-              DateTime localEnd = (DateTime)InvokeMember(resultItem, "LocalEnd", BindingFlags.GetProperty | BindingFlags.Static, null);
-              bool allDayEvent = (bool)InvokeMember(resultItem, "AllDayEvent", BindingFlags.GetProperty | BindingFlags.Static, null);
+              string subject = InvokeMember(resultItem, "Subject", BindingFlags.GetProperty | BindingFlags.Static, null)?.ToString();
+              string details = InvokeMember(resultItem, StringLookup.GetString(23141), BindingFlags.GetProperty | BindingFlags.Static, null)?.ToString();
+              string location = InvokeMember(resultItem, "Location", BindingFlags.GetProperty | BindingFlags.Static, null)?.ToString();
+              string sourceId = InvokeMember(resultItem, StringLookup.GetString(23165), BindingFlags.GetProperty | BindingFlags.Static, null)?.ToString();
+              string body = InvokeMember(resultItem, "Body", BindingFlags.GetProperty | BindingFlags.Static, null)?.ToString();
 
-              // Timed items must overlap the range and have positive length; all-day items are
-              // kept when their unshifted start is on or before the range's shifted start date.
-              if (!allDayEvent && localStart <= to && localEnd >= from && localStart < localEnd || allDayEvent && DateTimeHelper.FromUnshiftedDateTime(localStart) <= DayStartShiftAppSettingsExtensions.AsStartDate(from, dayStartShift))
+              Activity activity = getNewActivity();
+              activity.SourceId = sourceId;
+              activity.DisplayName = subject + (!string.IsNullOrEmpty(location) ? " (" + location + ")" : "");
+
+              string categories = InvokeMember(resultItem, "Categories", BindingFlags.GetProperty | BindingFlags.Static, null)?.ToString();
+
+              if (useCategories)
               {
-                string subject = InvokeMember(resultItem, "Subject", BindingFlags.GetProperty | BindingFlags.Static, null)?.ToString();
-                string details = InvokeMember(resultItem, StringLookup.GetString(23141), BindingFlags.GetProperty | BindingFlags.Static, null)?.ToString();
-                string location = InvokeMember(resultItem, "Location", BindingFlags.GetProperty | BindingFlags.Static, null)?.ToString();
-                string sourceId = InvokeMember(resultItem, StringLookup.GetString(23165), BindingFlags.GetProperty | BindingFlags.Static, null)?.ToString();
-                string body = InvokeMember(resultItem, "Body", BindingFlags.GetProperty | BindingFlags.Static, null)?.ToString();
+                activity.Group = groups.GetGroup(categories);
+              }
+              else
+              {
+                // Grouping ignores case: "Standup" and "standup" share the group created by
+                // whichever came first, which also keeps that first spelling.
+                string subjectKey = subject;
 
-                Activity activity = getNewActivity();
-                activity.SourceId = sourceId;
-                activity.DisplayName = subject + (!string.IsNullOrEmpty(location) ? " (" + location + ")" : "");
-
-                string categories = InvokeMember(resultItem, "Categories", BindingFlags.GetProperty | BindingFlags.Static, null)?.ToString();
-
-                if (useCategories)
+                if (!subjectGroups.ContainsKey(subjectKey.ToLower()))
                 {
-                  activity.Group = groups.GetGroup(categories);
-                }
-                else
-                {
-                  // Grouping ignores case: "Standup" and "standup" share the group created by
-                  // whichever came first, which also keeps that first spelling.
-                  string subjectKey = subject;
-
-                  if (!subjectGroups.ContainsKey(subjectKey.ToLower()))
-                  {
-                    Group group = getNewGroup();
-                    group.DisplayName = subjectKey;
-                    group.DisplayKey = group.DisplayName;
-                    group.Color = RandomColorGenerator.GetRandomColor(subjectKey);
-                    group.SourceId = subjectKey;
-                    subjectGroups.Add(subjectKey.ToLower(), group);
-                  }
-
-                  activity.Group = subjectGroups[subjectKey.ToLower()];
+                  Group group = getNewGroup();
+                  group.DisplayName = subjectKey;
+                  group.DisplayKey = group.DisplayName;
+                  group.Color = RandomColorGenerator.GetRandomColor(subjectKey);
+                  group.SourceId = subjectKey;
+                  subjectGroups.Add(subjectKey.ToLower(), group);
                 }
 
-                // Combines details and body, prefixing details and separating the two with a
-                // newline when both are present; empty when neither is.
-                activity.TooltipDescription = (!string.IsNullOrEmpty(details) || !string.IsNullOrEmpty(body) ? (!string.IsNullOrEmpty(details) ? (!string.IsNullOrEmpty(body) ? StringLookup.GetString(23046) + details + Environment.NewLine + body : StringLookup.GetString(23046) + details) : body) : "");
-                string description = activity.TooltipDescription;
-                activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);
-                activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
-
-                // All-day items span the whole requested range and are marked inactive instead of
-                // keeping their own times.
-                if (allDayEvent)
-                {
-                  activity.StartTime = (DateTimeOffset)from;
-                  activity.EndTime = (DateTimeOffset)to;
-                  activity.IsActive = false;
-                }
-                else
-                {
-                  // Timed items are clipped to the range, e.g. 08:00–10:00 with from 09:00 becomes
-                  // 09:00–10:00.
-                  activity.StartTime = (DateTimeOffset)(from > localStart ? from : localStart);
-                  activity.EndTime = (DateTimeOffset)(to < localEnd ? to : localEnd);
-                }
-
-                ret.Add(activity);
+                activity.Group = subjectGroups[subjectKey.ToLower()];
               }
 
-              // Each item is released before advancing so COM references do not pile up over long
-              // ranges.
-              Marshal.ReleaseComObject(resultItem);
-              resultItem = InvokeMember(restrictedItems, "GetNext", BindingFlags.InvokeMethod | BindingFlags.Static, null);
+              // Combines details and body, prefixing details and separating the two with a
+              // newline when both are present; empty when neither is.
+              activity.TooltipDescription = (!string.IsNullOrEmpty(details) || !string.IsNullOrEmpty(body) ? (!string.IsNullOrEmpty(details) ? (!string.IsNullOrEmpty(body) ? StringLookup.GetString(23046) + details + Environment.NewLine + body : StringLookup.GetString(23046) + details) : body) : "");
+              string description = activity.TooltipDescription;
+              activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);
+              activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
+
+              // All-day items span the whole requested range and are marked inactive instead of
+              // keeping their own times.
+              if (allDayEvent)
+              {
+                activity.StartTime = from;
+                activity.EndTime = to;
+                activity.IsActive = false;
+              }
+              else
+              {
+                // Timed items are clipped to the range, e.g. 08:00–10:00 with from 09:00 becomes
+                // 09:00–10:00.
+                activity.StartTime = from > localStart ? from : localStart;
+                activity.EndTime = to < localEnd ? to : localEnd;
+              }
+
+              ret.Add(activity);
             }
 
-            Marshal.ReleaseComObject(restrictedItems);
-            Marshal.ReleaseComObject(calendarItems);
-            Marshal.ReleaseComObject(calendarFolder);
+            // Each item is released before advancing so COM references do not pile up over long
+            // ranges.
+            Marshal.ReleaseComObject(resultItem);
+            resultItem = InvokeMember(restrictedItems, "GetNext", BindingFlags.InvokeMethod | BindingFlags.Static, null);
           }
-        }
-        finally
-        {
-          enumerator.Dispose();
+
+          Marshal.ReleaseComObject(restrictedItems);
+          Marshal.ReleaseComObject(calendarItems);
+          Marshal.ReleaseComObject(calendarFolder);
         }
 
         Marshal.ReleaseComObject(outlookNamespace);
@@ -276,7 +255,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         {
           object defaultItemType = InvokeMember(folder, "DefaultItemType", BindingFlags.GetProperty | BindingFlags.Static);
           object folderName = InvokeMember(folder, "Name", BindingFlags.GetProperty | BindingFlags.Static);
-          string path = !string.IsNullOrEmpty(parentPath) ? parentPath + "\\" + (folderName == null ? (string) null : folderName.ToString()) : folderName.ToString();
+          string path = !string.IsNullOrEmpty(parentPath) ? parentPath + "\\" + folderName?.ToString() : folderName.ToString();
 
           // Only folders whose default item type is 1 are listed as calendars.
           if ((int) defaultItemType == 1)
@@ -298,12 +277,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
           }
 
           Marshal.ReleaseComObject(subFolders);
-          continue;
         }
         catch (Exception ex)
         {
           ApplicationLog.WriteError(ex);
-          continue;
         }
         finally
         {

@@ -239,7 +239,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 if (outlookCalendars.Count == 0)
                     return false;
 
-                var timeline = default(OutlookCalendarTimeline);
+                OutlookCalendarTimeline timeline;
 
                 if (State.EditedTimeline == null)
                 {
@@ -310,7 +310,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             {
                 // An empty or non-numeric interval is replaced before submitting, so the int.Parse
                 // in SubmitSettings only sees text that parsed here.
-                if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out int i))
+                if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
                 {
                     UpdateInterval = ResourcesLoc.PollInterval_Default;
                 }

@@ -25,9 +25,9 @@ public class OutlookCalendarModelItem : INotifyPropertyChanged
         get => _outlookCalendarFolder;
         set
         {
-            // The cast to object makes this a reference comparison, so an equal but distinct
-            // folder instance still raises a change notification.
-            if ((object)_outlookCalendarFolder == value)
+            // A reference comparison, so an equal but distinct folder instance still raises a
+            // change notification.
+            if (_outlookCalendarFolder == value)
                 return;
             _outlookCalendarFolder = value;
             OnPropertyChanged(nameof(OutlookCalendarFolder));
