@@ -109,14 +109,14 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
                     }
                     else
                     {
-                        Match includeMatch = Regex.Match(application.WindowTitle, rule.TitlePattern);
-                        if (includeMatch.Success && includeMatch.Groups.Count >= 2)
+                        Match titleMatch = Regex.Match(application.WindowTitle, rule.TitlePattern);
+                        if (titleMatch.Success && titleMatch.Groups.Count >= 2)
                         {
                             // The first capture group that is not blank after trimming wins. For
                             // example, groups "", " ", "Doc" give "Doc".
-                            for (int i = 1; i < includeMatch.Groups.Count; i++)
+                            for (int i = 1; i < titleMatch.Groups.Count; i++)
                             {
-                                documentGroupName = includeMatch.Groups[i].ToString().Trim();
+                                documentGroupName = titleMatch.Groups[i].ToString().Trim();
                                 if (!String.IsNullOrEmpty(documentGroupName))
                                 {
                                     break;
@@ -137,12 +137,12 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
                         }
                         else
                         {
-                            Match excludeMatch = Regex.Match(application.WindowTitle, rule.FallbackPattern);
-                            if (excludeMatch.Success && excludeMatch.Groups.Count >= 2)
+                            Match fallbackMatch = Regex.Match(application.WindowTitle, rule.FallbackPattern);
+                            if (fallbackMatch.Success && fallbackMatch.Groups.Count >= 2)
                             {
-                                for (int i = 1; i < excludeMatch.Groups.Count; i++)
+                                for (int i = 1; i < fallbackMatch.Groups.Count; i++)
                                 {
-                                    documentName = excludeMatch.Groups[i].ToString().Trim();
+                                    documentName = fallbackMatch.Groups[i].ToString().Trim();
                                     if (!String.IsNullOrEmpty(documentName))
                                     {
                                         break;
@@ -309,13 +309,13 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
     /// Returns null when the column is missing or only whitespace. That null is what selects plain
     /// matching over replacement in GetDocument.
     /// </summary>
-    internal static string GetRuleColumn(string[] lines, int index)
+    internal static string GetRuleColumn(string[] columns, int index)
     {
-        if (lines.Length <= index)
+        if (columns.Length <= index)
         {
             return null;
         }
-        var result = lines[index]?.Trim();
+        var result = columns[index]?.Trim();
         if (result != null && !string.IsNullOrEmpty(result))
         {
             return result;
