@@ -106,10 +106,9 @@ public class EdgeChromium92UrlRetreiver : IDocumentRetreiver
 
             if (this.automationDocumentRetreiver == null)
                 this.automationDocumentRetreiver = Create(application.WindowHandle);
-            IAutomationDocumentRetreiver automationDocumentRetreiver = this.automationDocumentRetreiver;
-            if (automationDocumentRetreiver == null)
+            if (this.automationDocumentRetreiver == null)
                 return null;
-            return automationDocumentRetreiver.GetDocumentFromProcess(application.WindowHandle);
+            return this.automationDocumentRetreiver.GetDocumentFromProcess(application.WindowHandle);
         }
         return null;
     }
