@@ -32,7 +32,7 @@ public class ExchangeCalendarTests : IAsyncLifetime
                     new EventEntry { Id = "trip", Subject = "Trip", IsAllDay = true, Start = Day.AddDays(-1), End = Day.AddDays(1) },
                 ],
             },
-            new CalendarEntry { Id = "home", Name = "Home", Color = "#ff0000", Events = [new EventEntry { Id = "dentist", Subject = "Dentist", Start = Day.AddHours(15), End = Day.AddHours(16) }] },
+            new CalendarEntry { Id = "home", Name = "Home", Events = [new EventEntry { Id = "dentist", Subject = "Dentist", Start = Day.AddHours(15), End = Day.AddHours(16) }] },
         ],
     };
     private CalendarService server;

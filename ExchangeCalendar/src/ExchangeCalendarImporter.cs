@@ -147,13 +147,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         /// <summary>
         /// The calendar name is the source id, so two calendars with the same name map to the same
-        /// group key. A missing colour falls back to the default dark blue.
+        /// group key. A missing or empty colour falls back to the default dark blue.
         /// </summary>
         private static Group GetCalendarGroup(this Group group, string name, string hexaColor)
         {
             group.DisplayName = name;
             group.DisplayKey = group.DisplayName;
-            group.Color = hexaColor != null ? hexaColor.ToRgb() : Office365DefaultCalendarColor.Get();
+            group.Color = !string.IsNullOrEmpty(hexaColor) ? hexaColor.ToRgb() : Office365DefaultCalendarColor.Get();
             group.SourceId = name;
             return group;
         }
